@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Json;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -265,7 +266,7 @@ public partial class MainWindow : Window
 
     private async void AllowNormal_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AcceptPendingHostSessionAsync(requestAdmin: false))
+        if (!await AcceptPendingHostSessionAsync(includeAdmin: false))
             return;
         PermissionOverlay.Visibility = Visibility.Collapsed;
         QuickStatusText.Text = "  Sessão autorizada com permissões normais";
@@ -274,7 +275,7 @@ public partial class MainWindow : Window
 
     private async void AllowAdmin_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AcceptPendingHostSessionAsync(requestAdmin: true))
+        if (!await AcceptPendingHostSessionAsync(includeAdmin: true))
             return;
         PermissionOverlay.Visibility = Visibility.Collapsed;
         QuickStatusText.Text = "  Sessão autorizada; elevação ainda depende do UAC do Windows";
@@ -490,7 +491,7 @@ public partial class MainWindow : Window
 
             HostStatusText.Text = "Preparando registro seguro, aguarde...";
             HostStatusText.Foreground = (Brush)FindResource("Warning");
-            var ticket = await _signalClient.RequestHostTicketAsync(_deviceIdentity.PlainDigits, _deviceIdentity.AcceptsUnattended ? _deviceIdentity.HostToken : null, _windowLifetime.Token);
+            var ticket = await _signalClient.RequestHostTicketAsync(_identity, OneTimeCodeText.Text, _windowLifetime.Token);
             var signal = await RemoteSignalClient.ConnectAsync(ticket, _windowLifetime.Token);
             signal.MessageReceived += HostSignal_MessageReceived;
             signal.Disconnected += HostSignal_Disconnected;
@@ -540,6 +541,6 @@ public partial class MainWindow : Window
             QueueFileMessage(message.SessionId, "file.complete", fileComplete);
             return;
         }
-        Dispatcher.BeginInvoke(() => HandleHostSignalMessage(message));
+        Dispatcher.BeginInvoke(() => HandleHostSignalAsync(message));
     }
 }

@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using LanleVex.Desktop.Models;
 using LanleVex.Desktop.Services;
-using LanleVex.Protocol;
 
 namespace LanleVex.Desktop;
 
@@ -54,7 +53,7 @@ public partial class MainWindow : Window
             });
             return;
         }
-        var visible = _recentConnections.Where(item => MatchesRecentFilter(item)).Take(12).ToArray();
+        var visible = _recentConnections.Where(item => IsRecentConnectionVisible(item)).Take(12).ToArray();
         RecentConnectionCountText.Text = $"{visible.Length} exibidos · {_recentConnections.Count} salvos";
         foreach (var recent in visible)
         {

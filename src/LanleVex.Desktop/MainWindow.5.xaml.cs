@@ -1,5 +1,6 @@
 using System.IO;
 using System.Media;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

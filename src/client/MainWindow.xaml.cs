@@ -22,6 +22,8 @@ namespace LanleVex.Desktop;
 
 public partial class MainWindow : Window
 {
+    private enum HostConnectionState { Connecting, Online, Pending, Active, Offline }
+
     private void HandleHostInput(RemoteSignalMessage message)
     {
         if (string.IsNullOrWhiteSpace(message.SessionId) ||
@@ -39,7 +41,7 @@ public partial class MainWindow : Window
         var monitor = display is null ? null : DesktopMonitors.Select(display.Monitors, display.SelectedId);
         var blocked = message.Type == "input.mouse"
             ? !_remoteDesktop.ApplyMouse(PayloadString(payload, "action"), PayloadDouble(payload, "x"), PayloadDouble(payload, "y"), PayloadString(payload, "button"), PayloadInt(payload, "delta"), monitor, display?.Monitors)
-            : !_remoteDesktop.ApplyKey(PayloadInt(payload, "virtualKey"), PayloadBool(payload, "isDown"));
+            : !_remoteDesktop.ApplyKey(PayloadInt(payload, "key"), PayloadBool(payload, "pressed"));
         if (blocked && _hostSignal is not null && DateTime.UtcNow - _lastControlBusyNoticeAt > TimeSpan.FromMilliseconds(350))
         {
             _lastControlBusyNoticeAt = DateTime.UtcNow;
@@ -189,7 +191,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _ = Dispatcher.BeginInvoke(() => HandleTechnicianSignalMessage(connection, message));
+        _ = Dispatcher.BeginInvoke(() => HandleTechnicianSignalAsync(connection, message));
     }
 
     private void ScheduleRemoteFrameRender(string sessionId)

@@ -14,10 +14,9 @@ namespace LanleVex.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record CompanyRow : IIdentifiedRow;
+    private interface IIdentifiedRow { string Id { get; } }
     private sealed record TicketRow(string Id, string Number, string Subject, string Priority, string Technician, string Status, string StatusCode, string Sla) : IIdentifiedRow;
     private sealed record WorkOrderRow(string Id, string Number, string Service, string Schedule, string Technician, string Type, string Status, string StatusCode) : IIdentifiedRow;
     private sealed record ReminderRow(string Id, string When, string Title, string Related, string Priority, bool Done) : IIdentifiedRow;
     private sealed record AppointmentRow(string Id, string When, string Client, string Title, string Type, string Status, string StatusCode) : IIdentifiedRow;
-    private sealed partial record AuditRow(string When, string Actor, string Action, string Target, string Result, string ShortHash);
 }

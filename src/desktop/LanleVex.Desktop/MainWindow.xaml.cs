@@ -18,7 +18,6 @@ namespace LanleVex.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed record SessionRow(string Id, string Status, string Client, string Device, string Technician, string Started, string Permission);
     private sealed record PlatformCompanyRow(string Id, string Name, string Plan, string Billing, string Due, string Email, string Active) : IIdentifiedRow;
     private sealed record TeamRow(string Id, string Name, string Company, string Email, string JobTitle, string Status, string Activity) : IIdentifiedRow;
     private sealed record InvoiceRow(string Id, string Number, string Reference, string Amount, string Due, string Status) : IIdentifiedRow;

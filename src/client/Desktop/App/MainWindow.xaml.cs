@@ -97,6 +97,8 @@ public partial class MainWindow : System.Windows.Window
         public System.Windows.Controls.ScrollViewer ChatScroll { get; } = chatScroll;
         public System.Windows.Controls.Button ChatSoundButton { get; } = chatSoundButton;
         public HashSet<string> Permissions { get; set; } = [];
+        public double CanvasWidth { get; set; }
+        public double CanvasHeight { get; set; }
         public int LastFrameWidth { get; set; }
         public int LastFrameHeight { get; set; }
         public int UnreadChatMessages { get; set; }

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
                 selected.Id,
                 record.Email,
                 clientAdmin ? "client_user" : "client_admin",
-                expiresDays: 7,
+                expiresInDays: 7,
                 maxUses: clientAdmin ? 5 : 1);
             var link = $"https://app.example/vincular?convite={response.Invitation.Code}";
             Clipboard.SetText(link);

@@ -112,7 +112,7 @@ public partial class MainWindow
                 case "file.reject":
                     if (message.Payload is {} rejectPayload)
                     {
-                        await CancelTransferForSessionAsync(message.SessionId,PayloadString(rejectPayload,"transferId"),notifyPeer:false);
+                        await CancelTransferForSessionAsync(message.SessionId,PayloadString(rejectPayload,"transferId"),notify:false);
                         if (string.IsNullOrWhiteSpace(message.SessionId)) break;
                         UpdateTransferCompletion(message.SessionId,$"Transferência recusada: {PayloadString(rejectPayload,"reason")}",false);
                     }
@@ -237,7 +237,7 @@ public partial class MainWindow
                 case "file.reject":
                     if (message.Payload is {} reject)
                     {
-                        await CancelTransferForSessionAsync(message.SessionId, PayloadString(reject,"transferId"), notifyPeer:false);
+                        await CancelTransferForSessionAsync(message.SessionId, PayloadString(reject,"transferId"), notify:false);
                         if (string.IsNullOrWhiteSpace(message.SessionId)) break;
                         UpdateTransferCompletion(message.SessionId,$"Envio recusado: {PayloadString(reject,"reason")}",false);
                     }
