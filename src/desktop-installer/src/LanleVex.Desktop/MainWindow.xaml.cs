@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
         var service = new UpdateService(httpClient);
         var architecture = RuntimeInformation.ProcessArchitecture == Architecture.X86 ? "x86" : "x64";
-        var indexUri = new Uri($"https://app.example/api/releases/latest?arch={architecture}");
+        var indexUri = new Uri(_apiHttpClient.BaseAddress!, $"releases/latest?arch={architecture}");
         var manifest = await service.CheckAsync(indexUri);
         if (manifest is null)
         {
