@@ -90,6 +90,195 @@ public partial class MainWindow : Window
         finally { LoginButton.IsEnabled = true; }
     }
 
+    private string? _loginChallenge;
+
+    private async void Login_Click(object sender, RoutedEventArgs e)
+    {
+        var username = LoginUsernameInput.Text.Trim();
+        if (_loginChallenge == null ? username.Length == 0 || LoginPasswordInput.Password.Length == 0 : LoginPinInput.Password.Length == 0)
+        {
+            LoginStatusText.Foreground = (Brush)FindResource("Danger");
+            LoginStatusText.Text = _loginChallenge == null ? "Informe seu usuário e sua senha." : "Informe o PIN de 6 números.";
+            return;
+        }
+        LoginButton.IsEnabled = false;
+        LoginStatusText.Foreground = (Brush)FindResource("Slate500");
+        LoginStatusText.Text = "Verificando suas credenciais...";
+        try
+        {
+            if (_loginChallenge != null)
+            {
+                await CompleteLoginAsync(await _apiClient.CompletePinAsync(_loginChallenge, LoginPinInput.Password));
+                return;
+            }
+            var step = await _apiClient.BeginLoginAsync(username, LoginPasswordInput.Password);
+            if (!step.PinRequired)
+            {
+                await CompleteLoginAsync(step.ToLoginResponse());
+                return;
+            }
+            _loginChallenge = step.Challenge;
+            LoginCredentialStage.Visibility = Visibility.Collapsed;
+            LoginPinStage.Visibility = Visibility.Visible;
+            LoginPinHelpText.Text = "Digite o PIN de 6 números da sua conta para concluir a entrada.";
+            LoginStatusText.Text = "";
+            LoginPinInput.Focus();
+        }
+        catch (ApiRequestException ex)
+        {
+            LoginPinInput.Clear();
+            LoginStatusText.Foreground = (Brush)FindResource("Danger");
+            LoginStatusText.Text = ex.Message;
+        }
+        catch (HttpRequestException)
+        {
+            LoginStatusText.Foreground = (Brush)FindResource("Danger");
+            LoginStatusText.Text = "Não foi possível alcançar o servidor.";
+        }
+        finally { LoginButton.IsEnabled = true; }
+    }
+
+    private void CancelPin_Click(object sender, RoutedEventArgs e)
+    {
+        ResetLoginChallenge(true);
+        LoginStatusText.Foreground = (Brush)FindResource("Slate500");
+        LoginStatusText.Text = "Entrada cancelada. Informe sua senha novamente.";
+    }
+
+    /// <summary>Back to the password stage: drops the PIN challenge and the typed password and PIN.</summary>
+    /// <param name="focusPassword">Whether the password box takes the focus (the user types it again).</param>
+    private void ResetLoginChallenge(bool focusPassword)
+    {
+        _loginChallenge = null;
+        LoginPinInput.Clear();
+        LoginPasswordInput.Clear();
+        LoginPinStage.Visibility = Visibility.Collapsed;
+        LoginCredentialStage.Visibility = Visibility.Visible;
+        if (focusPassword) LoginPasswordInput.Focus();
+    }
+
+    private async Task CompleteLoginAsync(ApiLoginResponse login)
+    {
+        _login = login;
+        _apiClient.SetToken(login.Token);
+        _accountSessionStore.Save(login.Token, login.ExpiresAt);
+        ResetLoginChallenge(false);
+        ApplyIdentity();
+        await LoadServerDataAsync();
+        QuickSupportView.Visibility = Visibility.Collapsed;
+        TechLoginView.Visibility = Visibility.Collapsed;
+        RegistrationView.Visibility = Visibility.Collapsed;
+        TechShell.Visibility = Visibility.Visible;
+        NavigateTo("Dashboard");
+        await WriteAuditAsync(login.User.Name, "Entrou na operação", "Conta", "Sucesso");
+        UpdatePresenceAsync();
+    }
+
+    private async Task RestoreSavedSessionAsync()
+    {
+        if (_accountSessionStore.Load() is not { } saved) return;
+        try
+        {
+            _apiClient.SetToken(saved.Token);
+            var login = await _apiClient.GetAccountAsync();
+            if (string.IsNullOrWhiteSpace(login.Token))
+            {
+                login.Token = saved.Token;
+                login.ExpiresAt = saved.ExpiresAt;
+            }
+            await CompleteLoginAsync(login);
+        }
+        catch (ApiRequestException)
+        {
+            // The server refused the remembered session: forget it.
+            _accountSessionStore.Clear();
+            _apiClient.SetToken(null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // Server unreachable: keep the session for the next start.
+        }
+    }
+
+    private void ShowRegistration_Click(object sender, RoutedEventArgs e)
+    {
+        TechLoginView.Visibility = Visibility.Collapsed;
+        RegistrationView.Visibility = Visibility.Visible;
+    }
+
+    private void BackToLogin_Click(object sender, RoutedEventArgs e)
+    {
+        RegistrationView.Visibility = Visibility.Collapsed;
+        TechLoginView.Visibility = Visibility.Visible;
+    }
+
+    private async void Register_Click(object sender, RoutedEventArgs e)
+    {
+        var client = RegisterAccountTypeInput.SelectedItem is ComboBoxItem { Tag: "client" };
+        var plan = (RegisterPlanInput.SelectedItem as ComboBoxItem)?.Tag as string;
+        var name = RegisterNameInput.Text.Trim();
+        var company = RegisterCompanyInput.Text.Trim();
+        var email = RegisterEmailInput.Text.Trim();
+        var username = RegisterUsernameInput.Text.Trim();
+        var invitation = RegisterInvitationInput.Text.Trim();
+        var pin = RegisterPinInput.Password;
+        var password = RegisterPasswordInput.Password;
+        var confirmation = RegisterPasswordConfirmationInput.Password;
+        var error =
+            name.Length == 0 || email.Length == 0 || username.Length == 0 || password.Length == 0 ? "Preencha nome, e-mail, usuário e senha."
+            : client && invitation.Length == 0 ? "Informe o código do convite recebido."
+            : !client && (company.Length == 0 || plan == null) ? "Informe o nome da empresa e escolha o plano."
+            : !client && (pin.Length != 6 || !pin.All(char.IsDigit)) ? "O PIN deve ter exatamente 6 números."
+            : !string.Equals(password, confirmation, StringComparison.Ordinal) ? "A confirmação da senha não coincide."
+            : RegisterConsentInput.IsChecked != true ? "Confirme o consentimento para criar a conta."
+            : null;
+        if (error != null)
+        {
+            RegisterStatusText.Foreground = (Brush)FindResource("Danger");
+            RegisterStatusText.Text = error;
+            return;
+        }
+
+        RegisterButton.IsEnabled = false;
+        RegisterStatusText.Foreground = (Brush)FindResource("Slate500");
+        RegisterStatusText.Text = "Criando sua conta...";
+        try
+        {
+            var login = client
+                ? await _apiClient.RegisterClientAsync(invitation, name, email, username, password, confirmation, true)
+                : await _apiClient.RegisterAsync("company", plan!, name, company, email, RegisterPhoneInput.Text.Trim(), username, password, confirmation, pin, true);
+            RegisterPinInput.Clear(); RegisterPasswordInput.Clear(); RegisterPasswordConfirmationInput.Clear();
+            RegisterStatusText.Text = "";
+            await CompleteLoginAsync(login);
+        }
+        catch (ApiRequestException ex)
+        {
+            RegisterStatusText.Foreground = (Brush)FindResource("Danger");
+            RegisterStatusText.Text = ex.Message;
+        }
+        catch (HttpRequestException)
+        {
+            RegisterStatusText.Foreground = (Brush)FindResource("Danger");
+            RegisterStatusText.Text = "Não foi possível alcançar o servidor.";
+        }
+        finally { RegisterButton.IsEnabled = true; }
+    }
+
+    private void BackToQuick_Click(object sender, RoutedEventArgs e)
+    {
+        TechShell.Visibility = Visibility.Collapsed;
+        TechLoginView.Visibility = Visibility.Collapsed;
+        RegistrationView.Visibility = Visibility.Collapsed;
+        QuickSupportView.Visibility = Visibility.Visible;
+    }
+
+    private void OpenTechConsole_Click(object sender, RoutedEventArgs e)
+    {
+        QuickSupportView.Visibility = Visibility.Collapsed;
+        TechShell.Visibility = _login == null ? Visibility.Collapsed : Visibility.Visible;
+        TechLoginView.Visibility = _login == null ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private async void Logout_Click(object sender, RoutedEventArgs e)
     {
         // Remove only this computer's remembered session.
