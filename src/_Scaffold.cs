@@ -25,14 +25,4 @@ namespace LanleVex.Desktop.Services
         public void Dispose() => throw new NotImplementedException();
     }
 }
-namespace LanleVex.Desktop
-{
-    public sealed class ConnectionProgressWindow : System.Windows.Window
-    {
-        public ConnectionProgressWindow(string target) => throw new NotImplementedException();
-        public event EventHandler? CancelRequested;
-        public event EventHandler? ViewRequested;
-        public void Update(ConnectionStage stage, string? text = null) => throw new NotImplementedException();
-    }
-}
 namespace LanleVex.Desktop { public partial class MainWindow { private sealed class RemoteDesktopService { } } }

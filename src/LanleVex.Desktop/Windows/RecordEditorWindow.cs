@@ -18,6 +18,36 @@ public sealed class RecordEditorWindow:Window
     readonly StackPanel _fields=new();
     readonly TextBlock _validationText;
 
+    public RecordEditorWindow(string kind,IReadOnlyList<ApiClient>clients,object?record)
+    {
+        _kind=kind;
+        _id=record switch{ApiCompany item=>item.Id,ApiClient item=>item.Id,ApiTicket item=>item.Id,ApiWorkOrder item=>item.Id,ApiReminder item=>item.Id,ApiAppointment item=>item.Id,_=>""};
+        _validationText=new TextBlock{Foreground=Brush("#DC2626"),TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,10)};
+        Title=string.IsNullOrWhiteSpace(_id)?NewTitle(kind):EditTitle(kind);Width=580;SizeToContent=SizeToContent.Height;MaxHeight=760;
+        WindowStartupLocation=WindowStartupLocation.CenterOwner;ResizeMode=ResizeMode.NoResize;WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=Brushes.Transparent;ShowInTaskbar=false;
+        FontFamily=new FontFamily("Segoe UI Variable, Segoe UI");
+        var close=new Button{Content="\uE8BB",Style=Application.Current.FindResource("TitleBarCloseButton") as Style,Width=44,Height=44};close.Click+=Close_Click;
+        var titleBar=new Border{Height=58,Background=Brush("#0A1020"),CornerRadius=new CornerRadius(16,16,0,0),Padding=new Thickness(18,0,8,0)};
+        titleBar.MouseLeftButtonDown+=Header_MouseDown;
+        var header=new DockPanel();DockPanel.SetDock(close,Dock.Right);header.Children.Add(close);
+        var brand=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};
+        brand.Children.Add(new Image{Width=30,Height=30,Source=(ImageSource)Application.Current.FindResource("LanleVexLogo")});
+        brand.Children.Add(new TextBlock{Text=Title,Foreground=Brushes.White,FontSize=16,FontWeight=FontWeights.SemiBold,Margin=new Thickness(11,0,0,0),VerticalAlignment=VerticalAlignment.Center});
+        header.Children.Add(brand);titleBar.Child=header;
+        var subtitle=new TextBlock{Text=Subtitle(kind),Foreground=Brush("#64748B"),TextWrapping=TextWrapping.Wrap,Margin=new Thickness(28,20,28,14)};
+        var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(28,0,28,0),Content=_fields};
+        var cancel=MakeButton("Cancelar",true);cancel.Click+=Cancel_Click;
+        var save=MakeButton(string.IsNullOrWhiteSpace(_id)?"Cadastrar":"Salvar alterações",false);save.Margin=new Thickness(9,0,0,0);save.Click+=Save_Click;
+        var actions=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right};actions.Children.Add(cancel);actions.Children.Add(save);
+        var footer=new StackPanel{Margin=new Thickness(28,8,28,24)};footer.Children.Add(_validationText);footer.Children.Add(actions);
+        var grid=new Grid();
+        grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+        grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)});grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+        grid.Children.Add(titleBar);Grid.SetRow(subtitle,1);grid.Children.Add(subtitle);Grid.SetRow(scroll,2);grid.Children.Add(scroll);Grid.SetRow(footer,3);grid.Children.Add(footer);
+        Content=new Border{Background=Brushes.White,BorderBrush=Brush("#DDE5F0"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(16),Child=grid,Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=34,ShadowDepth=10,Opacity=.22,Color=Colors.Black}};
+        BuildFields(clients,record);
+    }
+
     void BuildFields(IReadOnlyList<ApiClient>clients,object?record)
     {
         // Todo registro operacional deve nascer vinculado a um cliente. A tela
