@@ -1,5 +1,4 @@
 // TEMPORARY scaffold: each type here is replaced by its real file; this file is deleted.
-namespace LanleVex.Shared { public static class Localizer { public static string Format(string key, params object?[] args) => throw new NotImplementedException(); } }
 namespace LanleVex.Desktop.Services
 {
     using System.Net.WebSockets;
@@ -19,11 +18,6 @@ namespace LanleVex.Desktop.Services
         public void ClearLatestControl(string key) => throw new NotImplementedException();
         public ValueTask DisposeAsync() => throw new NotImplementedException();
     }
-    public sealed class DesktopPixelCapture : IDisposable
-    {
-        public DesktopPixels? Capture(int maxWidth, int maxHeight, DesktopMonitor? monitor) => throw new NotImplementedException();
-        public void Dispose() => throw new NotImplementedException();
-    }
 }
 namespace LanleVex.Desktop
 {
@@ -35,4 +29,3 @@ namespace LanleVex.Desktop
         public void Update(ConnectionStage stage, string? text = null) => throw new NotImplementedException();
     }
 }
-namespace LanleVex.Desktop { public partial class MainWindow { private sealed class RemoteDesktopService { } } }

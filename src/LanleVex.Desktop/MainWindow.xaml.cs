@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using LanleVex.Desktop.Services;
 using LanleVex.Desktop.Models;
+using LanleVex.Shared;
 
 using System.Windows;
 using System.Windows.Controls;
@@ -74,10 +75,13 @@ public partial class MainWindow : Window
         try
         {
             try { await Task.Run(() => _remoteDesktop.CaptureRegionFramesAsync(profile, displayContext,
-                    (frame, _) =>
+                    (frame, capture) =>
                     {
-                        var update = encoder.Encode(frame);
+                        var update = encoder.Encode(frame, capture.CaptureMs, window.DeliveryMs, byteBudget: window.ByteBudget);
+                        if (update is null) return Task.CompletedTask;
+                        update = update with { Display = displayContext.State, CaptureMethod = capture.Method };
                         byte[]? header = JsonSerializer.SerializeToUtf8Bytes(update, RegionJson);
+                        window.Sent(update.Sequence, header.Length);
                         return token.IsCancellationRequested ? Task.CompletedTask
                             : connection.SendAsync(new { type = "screen.frame", sessionId, payload = JsonSerializer.Deserialize<JsonElement>(header) }, token);
                     }, window, token), token); }

@@ -25,6 +25,26 @@ public sealed partial class DesktopGpuCapture : IDisposable
         catch { Dispose(); throw; }
     }
 
+    private void Initialize(DesktopMonitor? monitor)
+    {
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        for (uint a = 0; factory.EnumAdapters1(a, out var adapter).Success; a++)
+            using (adapter)
+                for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
+                    using (output)
+                    {
+                        var bounds = output.Description.DesktopCoordinates;
+                        if (monitor is null ? bounds.Left != 0 || bounds.Top != 0
+                            : bounds != new Vortice.RawRect(monitor.Left, monitor.Top, monitor.Left + monitor.Width, monitor.Top + monitor.Height)) continue;
+                        D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
+                            [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0], out _device, out _context).CheckError();
+                        using var duplicated = output.QueryInterface<IDXGIOutput1>();
+                        _duplication = duplicated.DuplicateOutput(_device);
+                        return;
+                    }
+        throw new NotSupportedException("Tela não encontrada na saída de vídeo da GPU.");
+    }
+
     public DesktopPixels? Capture(int maxWidth = 1920, int maxHeight = 1080)
     {
         var acquire = _duplication!.AcquireNextFrame(0, out var info, out var resource);
