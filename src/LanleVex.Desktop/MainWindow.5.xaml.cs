@@ -378,6 +378,235 @@ namespace LanleVex.Desktop
             };
         }
 
+        private async void SendViewerFile_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewerConnection(sender, "files", out var sessionId) is not { } connection)
+            {
+                return;
+            }
+            var dialog = new OpenFileDialog { Title = "Enviar arquivo ao cliente" };
+            if (dialog.ShowDialog(this) == true)
+            {
+                await OfferFileAsync(sessionId, connection, dialog.FileName);
+            }
+        }
+
+        private async void RequestViewerFile_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewerConnection(sender, "files", out var sessionId) is { } connection)
+            {
+                await SendViewerMessageAsync(sessionId, connection, "file.request", new { }, "Pedido enviado — aguardando o cliente escolher o arquivo.");
+            }
+        }
+
+        private async void SendViewerClipboard_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewerConnection(sender, "clipboard", out var sessionId) is not { } connection)
+            {
+                return;
+            }
+            var text = ReadClipboardText();
+            if (text.Length == 0)
+            {
+                UpdateFileStatus(sessionId, "Copie um texto neste computador antes de enviar.");
+                return;
+            }
+            await SendViewerMessageAsync(sessionId, connection, "clipboard.set", new { text }, "Texto copiado enviado ao cliente.");
+        }
+
+        private async void RequestViewerClipboard_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewerConnection(sender, "clipboard", out var sessionId) is { } connection)
+            {
+                await SendViewerMessageAsync(sessionId, connection, "clipboard.request", new { }, "Pedido enviado — aguardando o cliente autorizar o texto copiado.");
+            }
+        }
+
+        private SignalConnection? ViewerConnection(object sender, string permission, out string sessionId)
+        {
+            sessionId = sender is FrameworkElement { Tag: string id } ? id : "";
+            if (_viewerSessions.TryGetValue(sessionId, out var viewer) && viewer.Active && viewer.Permissions.Contains(permission) &&
+                _sessionConnections.TryGetValue(sessionId, out var connection))
+            {
+                return connection;
+            }
+            UpdateFileStatus(sessionId, (permission == "files" ? "Arquivos indisponíveis" : "Área de transferência indisponível") +
+                ": a sessão não está ativa ou o cliente não autorizou.");
+            return null;
+        }
+
+        private async Task SendViewerMessageAsync(string sessionId, SignalConnection connection, string type, object payload, string status)
+        {
+            try
+            {
+                await connection.SendAsync(new { type, sessionId, payload });
+                UpdateFileStatus(sessionId, status);
+            }
+            catch (System.Net.WebSockets.WebSocketException)
+            {
+                UpdateFileStatus(sessionId, "Canal desconectado; tente novamente.");
+            }
+        }
+
+        private async Task OfferFileAsync(string sessionId, SignalConnection connection, string path)
+        {
+            var transferId = Guid.NewGuid().ToString("N");
+            try
+            {
+                var name = Path.GetFileName(path);
+                var size = new FileInfo(path).Length;
+                UpdateTransferProgress(sessionId, "Calculando SHA-256 de " + name, 0);
+                var sha256 = await ComputeFileHashAsync(path);
+                _outgoingTransfers[transferId] = new OutgoingFileTransfer(transferId, sessionId, path, name, size, sha256, connection);
+                TrackTransfer(transferId, sessionId, name, size, incoming: false);
+                await connection.SendAsync(new { type = "file.offer", sessionId, payload = new { transferId, name, size, sha256 } });
+                UpdateTransferProgress(sessionId, name + " oferecido — aguardando o outro computador aceitar", 0);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Net.WebSockets.WebSocketException)
+            {
+                await CancelTransferAsync(transferId, false);
+                UpdateTransferCompletion(sessionId, "Não foi possível oferecer o arquivo; tente novamente.", false);
+            }
+        }
+
+        private async Task HandleFileRequestAsync(string sessionId, JsonElement payload)
+        {
+            if (_hostSignal is not { } connection)
+            {
+                return;
+            }
+            var reason = _hostSessionPermissions.GetValueOrDefault(sessionId)?.Contains("files") != true
+                ? "A transferência de arquivos não foi autorizada nesta sessão."
+                : !await AskConsentAsync(sessionId, "Enviar arquivo ao técnico", (_hostTechnicians.GetValueOrDefault(sessionId)?.DisplayName ?? "O técnico") + " pediu um arquivo deste computador.",
+                    "Você escolherá o arquivo na próxima janela. Somente ele será enviado, com verificação SHA-256.", "Escolher arquivo")
+                    ? "O cliente recusou o pedido de arquivo." : "";
+            var dialog = new OpenFileDialog { Title = "Escolha o arquivo para o técnico" };
+            if (reason.Length == 0 && dialog.ShowDialog(this) == true)
+            {
+                await OfferFileAsync(sessionId, connection, dialog.FileName);
+                return;
+            }
+            await connection.SendAsync(new
+            {
+                type = "file.reject",
+                sessionId,
+                payload = new { transferId = "", reason = reason.Length > 0 ? reason : "O cliente não escolheu um arquivo." }
+            });
+        }
+
+        private async Task ReceiveFileOfferAsync(string sessionId, JsonElement payload, SignalConnection connection, string fromLabel)
+        {
+            var transferId = PayloadString(payload, "transferId");
+            var key = sessionId + ":" + transferId;
+            if (_cancelledFileOffers.ContainsKey(key))
+            {
+                return;
+            }
+            bool Allowed() => ReferenceEquals(connection, _hostSignal)
+                ? _hostSessionPermissions.GetValueOrDefault(sessionId)?.Contains("files") == true
+                : _viewerSessions.TryGetValue(sessionId, out var viewer) && viewer.Active && viewer.Permissions.Contains("files");
+            var name = string.Join("_", PayloadString(payload, "name").Split(Path.GetInvalidFileNameChars())).TrimEnd(' ', '.');
+            name = name.Length == 0 ? "arquivo" : name;
+            var size = PayloadLong(payload, "size");
+            var reason = !Allowed() ? "A transferência de arquivos não foi autorizada nesta sessão."
+                : !await AskConsentAsync(sessionId, "Receber arquivo", $"O {fromLabel} quer enviar um arquivo para este computador.",
+                    $"{name}\n{DescribeFileType(name)} · {FileExtensionLabel(name)} · {FormatFileSize(size)}\nSerá salvo na pasta Downloads somente após a verificação SHA-256.", "Receber arquivo")
+                    ? "O arquivo foi recusado no outro computador."
+                : !Allowed() || _cancelledFileOffers.ContainsKey(key) ? "Transferência cancelada." : "";
+            if (reason.Length == 0)
+            {
+                try
+                {
+                    var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                    Directory.CreateDirectory(folder);
+                    var destination = Path.Combine(folder, name);
+                    for (var copy = 2; File.Exists(destination) || File.Exists(destination + ".part") || _incomingTransfers.Values.Any(item => item.Path == destination); copy++)
+                    {
+                        destination = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({copy}){Path.GetExtension(name)}");
+                    }
+                    var temporaryPath = destination + ".part";
+                    var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, true);
+                    _incomingTransfers[transferId] = new IncomingFileTransfer(transferId, sessionId, destination, size, PayloadString(payload, "sha256"), stream, connection, temporaryPath);
+                    TrackTransfer(transferId, sessionId, Path.GetFileName(destination), size, incoming: true, destination);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    reason = "O outro computador não conseguiu gravar o arquivo na pasta Downloads.";
+                }
+            }
+            await connection.SendAsync(new
+            {
+                type = reason.Length == 0 ? "file.accept" : "file.reject",
+                sessionId,
+                payload = reason.Length == 0 ? (object)new { transferId } : new { transferId, reason }
+            });
+        }
+
+        private async Task<bool> AskConsentAsync(string sessionId, string title, string message, string detail, string allowText)
+        {
+            RestoreMainWindow();
+            var allowed = ConsentDialogWindow.Ask(this, title, message, detail, allowText);
+            await WriteAuditAsync("Usuário local", title, sessionId[..Math.Min(8, sessionId.Length)], allowed ? "Autorizado" : "Negado");
+            return allowed;
+        }
+
+        private async Task HandleClipboardRequestAsync(string sessionId)
+        {
+            if (_hostSignal is not { } connection)
+            {
+                return;
+            }
+            var text = _hostSessionPermissions.GetValueOrDefault(sessionId)?.Contains("clipboard") == true ? ReadClipboardText() : "";
+            if (text.Length > 0 && !await AskConsentAsync(sessionId, "Compartilhar texto copiado",
+                    (_hostTechnicians.GetValueOrDefault(sessionId)?.DisplayName ?? "O técnico") + " pediu o texto que está na sua área de transferência.",
+                    text.Length > 500 ? text[..500] + "…" : text, "Compartilhar texto"))
+            {
+                text = "";
+            }
+            await connection.SendAsync(new { type = text.Length > 0 ? "clipboard.data" : "clipboard.reject", sessionId, payload = new { text } });
+        }
+
+        private async Task LoadViewerClipboardItemsAsync(ViewerSession viewer, MenuItem textItem) => await Dispatcher.InvokeAsync(() =>
+        {
+            var allowed = viewer.Active && viewer.Permissions.Contains("clipboard") && _sessionConnections.ContainsKey(viewer.SessionId);
+            var hasText = allowed && ReadClipboardText().Length > 0;
+            viewer.ClipboardButton.IsEnabled = allowed;
+            // O primeiro item envia o texto copiado daqui; os demais pedem o do cliente.
+            foreach (var item in textItem.Items.OfType<MenuItem>())
+            {
+                item.IsEnabled = allowed && (hasText || !ReferenceEquals(item, textItem.Items[0]));
+            }
+        });
+
+        private static string ReadClipboardText()
+        {
+            try
+            {
+                return Clipboard.GetText();
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                return "";
+            }
+        }
+
+        private static bool TrySetClipboardText(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return false;
+            }
+            try
+            {
+                Clipboard.SetText(text);
+                return true;
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                return false;
+            }
+        }
+
         private static string PayloadString(JsonElement payload, string property) =>
             payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(property, out var value) &&
             value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";

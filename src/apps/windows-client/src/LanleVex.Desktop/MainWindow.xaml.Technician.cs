@@ -113,6 +113,7 @@ public partial class MainWindow
                     if (message.Payload is {} rejectPayload)
                     {
                         await CancelTransferForSessionAsync(message.SessionId,PayloadString(rejectPayload,"transferId"),notify:false);
+                        CleanupRejectedTransfer(rejectPayload);
                         if (string.IsNullOrWhiteSpace(message.SessionId)) break;
                         UpdateTransferCompletion(message.SessionId,$"Transferência recusada: {PayloadString(rejectPayload,"reason")}",false);
                     }
@@ -238,6 +239,7 @@ public partial class MainWindow
                     if (message.Payload is {} reject)
                     {
                         await CancelTransferForSessionAsync(message.SessionId, PayloadString(reject,"transferId"), notify:false);
+                        CleanupRejectedTransfer(reject);
                         if (string.IsNullOrWhiteSpace(message.SessionId)) break;
                         UpdateTransferCompletion(message.SessionId,$"Envio recusado: {PayloadString(reject,"reason")}",false);
                     }
