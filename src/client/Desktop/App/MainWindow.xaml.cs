@@ -78,6 +78,7 @@ public partial class MainWindow : System.Windows.Window
         public string PendingDisplayRequest { get; set; } = "";
         public HashSet<string> RetiredDisplays { get; } = [];
         public System.Windows.Controls.Button? MonitorButton { get; set; }
+        public string SelectedMonitorId { get; set; } = "";
         public bool ObserveOnly { get; set; }
         public bool Active { get; set; }
         public System.Windows.Controls.Button? ObserveButton { get; set; }
