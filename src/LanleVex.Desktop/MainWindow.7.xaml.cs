@@ -1,6 +1,12 @@
+using System.Collections;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
 
 namespace LanleVex.Desktop;
 
@@ -19,6 +25,7 @@ public partial class MainWindow : System.Windows.Window
     internal Button HostDisconnectButton = new();
     internal Button HostChatOpenButton = new();
     internal TextBlock HostOnlineTopText = new();
+    internal TextBlock HostStatusText = new();
     internal TextBlock DeviceIdText = new();
     internal TextBlock OneTimeCodeText = new();
     internal CheckBox ViewScreenCheck = new();
@@ -222,6 +229,14 @@ public partial class MainWindow : System.Windows.Window
 
     private void InitializeComponent()
     {
+        Title = "LanleVex";
+        Width = 1280;
+        Height = 800;
+        MinWidth = 960;
+        MinHeight = 640;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        WindowStyle = WindowStyle.None;
+        FontFamily = new FontFamily("Segoe UI Variable, Segoe UI");
         StateChanged += MainWindow_StateChanged;
 
         RootLayout.SizeChanged += RootLayout_SizeChanged;
@@ -231,80 +246,122 @@ public partial class MainWindow : System.Windows.Window
         MinimizeButton.Click += Minimize_Click;
         MaximizeButton.Click += MaximizeRestore_Click;
         CloseWindowButton.Click += Close_Click;
-        var titleBar = Stack(TitleConnectionStatusText, MinimizeButton, MaximizeButton, CloseWindowButton);
-        titleBar.Orientation = Orientation.Horizontal;
+        TitleButton(MinimizeButton, "\uE921", "Minimizar");
+        TitleButton(MaximizeButton, "\uE922", "Maximizar");
+        TitleButton(CloseWindowButton, "\uE8BB", "Fechar");
+        var titleButtons = Stack(MinimizeButton, MaximizeButton, CloseWindowButton);
+        titleButtons.Orientation = Orientation.Horizontal;
+        DockPanel.SetDock(titleButtons, Dock.Right);
+        TitleConnectionStatusText.VerticalAlignment = VerticalAlignment.Center;
+        TitleConnectionStatusText.Margin = new Thickness(14, 0, 0, 0);
+        var titleBar = new DockPanel { Background = new SolidColorBrush(Color.FromRgb(10, 16, 32)) };
+        Fill(titleBar, titleButtons, TitleConnectionStatusText);
+        titleBar.MouseLeftButtonDown += (_, args) => { if (args.LeftButton == MouseButtonState.Pressed) DragMove(); };
 
         // Quick support (host side)
         HostDisconnectButton.Click += HostDisconnect_Click;
         HostChatOpenButton.Click += OpenHostChat_Click;
+        HostDisconnectButton.Content = "Encerrar acesso";
+        HostChatOpenButton.Content = "Abrir chat";
+        HostDisconnectButton.Visibility = HostChatOpenButton.Visibility = Visibility.Collapsed;
         SupportIllustration.Child = Stack(
             HostOnlineSidebarText,
             HostVersionText,
-            NewButton(OpenTechConsole_Click),
+            NewButton("Entrar como técnico", OpenTechConsole_Click),
             HostDisconnectButton,
             HostChatOpenButton);
-        HostTransferPanel.Child = Stack(HostTransferPercentText, HostTransferStatusText, HostTransferProgress);
+        HostTransferPanel.Child = Stack(HostTransferPercentText, HostTransferStatusText, HostTransferProgress, NewButton("Ver transferências", OpenTransferCenter_Click));
+        HostTransferPanel.Visibility = Visibility.Collapsed;
+        foreach (var (check, caption) in new[]
+                 {
+                     (ViewScreenCheck, "Visualizar tela"), (ControlCheck, "Controlar mouse e teclado"),
+                     (ClipboardCheck, "Compartilhar área de transferência"), (FileTransferCheck, "Transferir arquivos")
+                 })
+        {
+            check.Content = caption;
+            check.IsChecked = true;
+        }
+        ViewScreenCheck.IsEnabled = false;
         Fill(QuickSupportView, Stack(
             SupportIllustration,
             HostOnlineTopText,
-            DeviceIdText,
-            NewButton(CopyDeviceId_Click),
-            OneTimeCodeText,
-            NewButton(CopyCode_Click),
-            NewButton(RefreshCode_Click),
-            NewButton(CopyAllConnectionData_Click),
+            HostStatusText,
+            Labeled("Código deste computador", DeviceIdText),
+            NewButton("Copiar código", CopyDeviceId_Click),
+            Labeled("Chave de uso único", OneTimeCodeText),
+            NewButton("Copiar chave", CopyCode_Click),
+            NewButton("Gerar nova chave", RefreshCode_Click),
+            NewButton("Copiar código e chave", CopyAllConnectionData_Click),
             ViewScreenCheck,
             ControlCheck,
             ClipboardCheck,
             FileTransferCheck,
+            NewButton("Revisar permissões", ShowPermissionRequest_Click),
             QuickStatusText,
             HostTransferPanel));
 
         // Technician login
         TechLoginView.PreviewKeyDown += Authentication_PreviewKeyDown;
-        Fill(LoginCredentialStage, LoginUsernameInput, LoginPasswordInput, NewButton(ForgotPassword_Click));
-        Fill(LoginPinStage, LoginPinHelpText, LoginPinInput, NewButton(CancelPin_Click));
+        Fill(LoginCredentialStage, Labeled("Usuário ou e-mail", LoginUsernameInput), Labeled("Senha", LoginPasswordInput), NewButton("Esqueci minha senha", ForgotPassword_Click));
+        Fill(LoginPinStage, LoginPinHelpText, Labeled("PIN", LoginPinInput), NewButton("Cancelar", CancelPin_Click));
+        LoginPinStage.Visibility = Visibility.Collapsed;
         LoginButton.Click += Login_Click;
+        LoginButton.Content = "Entrar";
         Fill(TechLoginView, Stack(
             LoginCredentialStage,
             LoginPinStage,
             LoginStatusText,
             LoginButton,
-            NewButton(GoogleLogin_Click),
-            NewButton(ShowRegistration_Click),
-            NewButton(BackToQuick_Click)));
+            NewButton("Entrar com Google", GoogleLogin_Click),
+            NewButton("Criar conta", ShowRegistration_Click),
+            NewButton("Voltar para receber suporte", BackToQuick_Click)));
 
         // Registration
         RegistrationView.PreviewKeyDown += Authentication_PreviewKeyDown;
         RegisterButton.Click += Register_Click;
+        RegisterButton.Content = "Criar conta";
+        Choices(RegisterAccountTypeInput, ("Empresa de suporte", "company"), ("Cliente convidado", "client"));
+        Choices(RegisterPlanInput, ("Inicial", "initial"), ("Equipe", "team"), ("Profissional", "professional"));
+        RegisterConsentInput.Content = "Aceito os termos de uso e a política de privacidade";
         Fill(RegistrationView, Stack(
-            NewButton(BackToLogin_Click),
-            RegisterAccountTypeInput,
-            RegisterPlanInput,
-            RegisterInvitationInput,
-            RegisterNameInput,
-            RegisterCompanyInput,
-            RegisterEmailInput,
-            RegisterPhoneInput,
-            RegisterUsernameInput,
-            RegisterPinInput,
-            RegisterPasswordInput,
-            RegisterPasswordConfirmationInput,
+            NewButton("Voltar para o login", BackToLogin_Click),
+            Labeled("Tipo de conta", RegisterAccountTypeInput),
+            Labeled("Plano (empresa de suporte)", RegisterPlanInput),
+            Labeled("Código do convite (cliente convidado)", RegisterInvitationInput),
+            Labeled("Nome", RegisterNameInput),
+            Labeled("Empresa (empresa de suporte)", RegisterCompanyInput),
+            Labeled("E-mail", RegisterEmailInput),
+            Labeled("Telefone / WhatsApp", RegisterPhoneInput),
+            Labeled("Usuário", RegisterUsernameInput),
+            Labeled("PIN (6 números)", RegisterPinInput),
+            Labeled("Senha", RegisterPasswordInput),
+            Labeled("Confirmar senha", RegisterPasswordConfirmationInput),
             RegisterConsentInput,
             RegisterStatusText,
             RegisterButton));
 
         // Technician console: sidebar
         ConnectButton.Click += Connect_Click;
-        QuickConnectExpander.Content = Stack(RemoteCodeInput, RemoteAccessCodeInput, ConnectButton);
+        ConnectButton.Content = "Conectar agora  →";
+        QuickConnectExpander.Header = "Conexão rápida";
+        QuickConnectExpander.Content = Stack(Labeled("Código do computador", RemoteCodeInput), Labeled("Chave temporária", RemoteAccessCodeInput), ConnectButton);
         RemoteConnectPanel.Child = QuickConnectExpander;
-        foreach (var navButton in new[]
+        RemoteConnectPanel.Background = Brushes.White;
+        TextElement.SetForeground(RemoteConnectPanel, Brushes.Black);
+        AdminSectionLabel.Text = "ADMINISTRAÇÃO";
+        OperationSectionLabel.Text = "OPERAÇÃO";
+        foreach (var (navButton, page, caption) in new[]
                  {
-                     DashboardNavButton, SessionsNavButton, AdminCompaniesNavButton, TeamNavButton,
-                     ClientsNavButton, TicketsNavButton, WorkOrdersNavButton, AgendaNavButton,
-                     AuditNavButton, PlansNavButton, SettingsNavButton
+                     (DashboardNavButton, "Dashboard", "Visão geral"), (SessionsNavButton, "Sessions", "Conexões"),
+                     (AdminCompaniesNavButton, "AdminCompanies", "Empresas assinantes"), (TeamNavButton, "Team", "Equipe"),
+                     (ClientsNavButton, "Companies", "Clientes"), (TicketsNavButton, "Tickets", "Chamados"),
+                     (WorkOrdersNavButton, "WorkOrders", "Ordens de serviço"), (AgendaNavButton, "Reminders", "Agenda"),
+                     (AuditNavButton, "Audit", "Auditoria"), (PlansNavButton, "Plans", "Financeiro e planos"),
+                     (SettingsNavButton, "Settings", "Configurações")
                  })
         {
+            navButton.Tag = page;
+            navButton.Content = caption;
             navButton.Click += Nav_Click;
         }
         var sidebar = Stack(
@@ -323,8 +380,11 @@ public partial class MainWindow : System.Windows.Window
             AuditNavButton,
             PlansNavButton,
             SettingsNavButton,
-            NewButton(BackToQuick_Click),
-            NewButton(Logout_Click));
+            NewButton("Receber suporte", BackToQuick_Click),
+            NewButton("Sair da conta", Logout_Click));
+        // NavigateTo colours the navigation for a dark sidebar.
+        sidebar.Background = new SolidColorBrush(Color.FromRgb(10, 16, 32));
+        TextElement.SetForeground(sidebar, new SolidColorBrush(Color.FromRgb(184, 196, 216)));
 
         var header = Stack(
             TechPresenceText,
@@ -333,38 +393,52 @@ public partial class MainWindow : System.Windows.Window
             CurrentUserRoleText,
             CloudStatusText,
             LastSyncText,
-            NewButton(SyncNow_Click),
-            NewButton(Help_Click),
+            NewButton("Sincronizar agora", SyncNow_Click),
+            NewButton("Transferências", OpenTransferCenter_Click),
+            NewButton("Ajuda", Help_Click),
             PageTitle,
             PageSubtitle);
 
         // Dashboard
-        Fill(OperationalDashboardCards, OpenTicketsCountText, ActiveSessionsCountText, SlaOnTimeText, SlaStatusDetailText, TodayRemindersCountText);
-        Fill(FinancialDashboardCards, DashboardRevenueText, DashboardExpenseText, DashboardProfitText, DashboardReceivableText);
-        Fill(DashboardSecondaryCards, DashboardReminderRows, NewButton(Nav_Click));
-        Fill(DashboardDetailsGrid, Stack(NewButton(Nav_Click), PriorityTicketRows, DashboardSecondaryCards));
+        Fill(OperationalDashboardCards,
+            Labeled("Chamados abertos", OpenTicketsCountText),
+            Labeled("Sessões ativas", ActiveSessionsCountText),
+            Stack(Labeled("SLA no prazo", SlaOnTimeText), SlaStatusDetailText),
+            Labeled("Lembretes até hoje", TodayRemindersCountText));
+        Fill(FinancialDashboardCards,
+            Labeled("Receita do mês", DashboardRevenueText),
+            Labeled("Despesas do mês", DashboardExpenseText),
+            Labeled("Resultado do mês", DashboardProfitText),
+            Labeled("A receber no mês", DashboardReceivableText));
+        Fill(DashboardSecondaryCards, DashboardReminderRows, NewButton("Ver agenda", Nav_Click, "Reminders"));
+        Fill(DashboardDetailsGrid, Stack(NewButton("Ver chamados", Nav_Click, "Tickets"), PriorityTicketRows, DashboardSecondaryCards));
         Page(DashboardPage, OperationalDashboardCards, FinancialDashboardCards, DashboardDetailsGrid);
 
         // Sessions
         SessionSearchInput.TextChanged += FilterChanged;
         SessionStatusFilter.SelectionChanged += FilterChanged;
+        Choices(SessionStatusFilter, Statuses(["Aguardando", "Ativa"]));
+        FavoriteConnectionsOnly.Content = "Somente favoritos";
         FavoriteConnectionsOnly.Checked += RecentFilterChanged;
         FavoriteConnectionsOnly.Unchecked += RecentFilterChanged;
         ViewerTabs.SelectionChanged += ViewerTabs_SelectionChanged;
         SessionsList.MouseDoubleClick += SessionsList_MouseDoubleClick;
         SessionsList.ContextMenu = NewContextMenu(
-            OpenSelectedSession_Click,
-            CopySelectedSessionCode_Click,
-            ShareSelectedSessionWhatsApp_Click,
-            ShareSelectedSessionEmail_Click);
-        ViewerTabs.Items.Add(new TabItem { Content = Stack(SessionCountText, SessionsList) });
+            ("Abrir sessão", OpenSelectedSession_Click),
+            ("Copiar código", CopySelectedSessionCode_Click),
+            ("Compartilhar no WhatsApp", ShareSelectedSessionWhatsApp_Click),
+            ("Compartilhar por e-mail", ShareSelectedSessionEmail_Click));
+        ShowRows(SessionsList, _sessions, FilterSession, ("Status", "Status"), ("Cliente", "Client"), ("Computador", "Device"),
+            ("Técnico", "Technician"), ("Início", "Started"), ("Permissões", "Permission"));
+        ViewerTabs.Items.Add(new TabItem { Header = "Sessões", Content = Stack(SessionCountText, SessionsList) });
         Page(SessionsPage,
-            SessionQuickCodeInput,
-            SessionQuickKeyInput,
-            NewButton(SessionQuickConnect_Click),
-            SessionSearchInput,
-            SessionStatusFilter,
-            NewButton(RefreshRecentConnections_Click),
+            NewButton("Nova conexão", FocusRemoteCode_Click),
+            Labeled("Código do computador", SessionQuickCodeInput),
+            Labeled("Chave temporária", SessionQuickKeyInput),
+            NewButton("Conectar", SessionQuickConnect_Click),
+            Labeled("Buscar", SessionSearchInput),
+            Labeled("Status", SessionStatusFilter),
+            NewButton("Atualizar recentes", RefreshRecentConnections_Click),
             FavoriteConnectionsOnly,
             RecentConnectionCountText,
             RecentConnectionsPanel,
@@ -372,24 +446,30 @@ public partial class MainWindow : System.Windows.Window
 
         // Platform companies
         AdminCompaniesList.MouseDoubleClick += AdminCompaniesList_MouseDoubleClick;
-        AdminCompaniesList.ContextMenu = NewContextMenu(ViewPlatformCompanyDetails_Click, EditPlatformCompany_Click);
+        AdminCompaniesList.ContextMenu = NewContextMenu(("Ver detalhes", ViewPlatformCompanyDetails_Click), ("Editar", EditPlatformCompany_Click));
+        ShowRows(AdminCompaniesList, _platformCompanies, null, ("Empresa", "Name"), ("Plano", "Plan"), ("Cobrança", "Billing"),
+            ("Vencimento", "Due"), ("E-mail", "Email"), ("Ativa", "Active"));
         Page(AdminCompaniesPage,
-            NewButton(EditPlatformCompany_Click),
-            NewButton(AddPlatformCompany_Click),
+            NewButton("Editar empresa", EditPlatformCompany_Click),
+            NewButton("Nova empresa", AddPlatformCompany_Click),
             AdminCompanyCountText,
             AdminCompaniesList);
 
         // Team
         InviteTechnicianButton.Click += InviteTechnician_Click;
+        InviteTechnicianButton.Content = "Convidar técnico";
         TeamSearchInput.TextChanged += FilterChanged;
         TeamStatusFilter.SelectionChanged += FilterChanged;
+        Choices(TeamStatusFilter, Statuses(["Online", "Em atendimento", "Offline"]));
         TeamList.MouseDoubleClick += TeamList_MouseDoubleClick;
-        TeamList.ContextMenu = NewContextMenu(ViewTechnicianDetails_Click, ViewTechnicianSessions_Click);
+        TeamList.ContextMenu = NewContextMenu(("Ver detalhes", ViewTechnicianDetails_Click), ("Ver sessões", ViewTechnicianSessions_Click));
+        ShowRows(TeamList, _team, FilterTeam, ("Nome", "Name"), ("Empresa", "Company"), ("E-mail", "Email"),
+            ("Cargo", "JobTitle"), ("Status", "Status"), ("Atividade", "Activity"));
         Page(TeamPage,
-            NewButton(RefreshTeam_Click),
+            NewButton("Atualizar", RefreshTeam_Click),
             InviteTechnicianButton,
-            TeamSearchInput,
-            TeamStatusFilter,
+            Labeled("Buscar", TeamSearchInput),
+            Labeled("Status", TeamStatusFilter),
             OnlineTechnicianCountText,
             TeamList);
 
@@ -397,99 +477,128 @@ public partial class MainWindow : System.Windows.Window
         CreateInvitationButton.Click += CreateInvitation_Click;
         EditCompanyButton.Click += EditCompany_Click;
         AddCompanyButton.Click += AddCompany_Click;
+        CreateInvitationButton.Content = "Gerar convite";
+        EditCompanyButton.Content = "Editar cliente";
+        AddCompanyButton.Content = "Novo cliente";
         CompanySearchInput.TextChanged += FilterChanged;
         CompanyStatusFilter.SelectionChanged += FilterChanged;
+        Choices(CompanyStatusFilter, Statuses(new[] { "active", "prospect", "paused", "ended" }.Select(ClientStatusLabel)));
         CompaniesList.MouseDoubleClick += CompaniesList_MouseDoubleClick;
-        CompaniesList.ContextMenu = NewContextMenu(ViewClientDetails_Click, EditCompany_Click);
+        CompaniesList.ContextMenu = NewContextMenu(("Ver detalhes", ViewClientDetails_Click), ("Editar", EditCompany_Click));
+        ShowRows(CompaniesList, _companies, FilterCompany, ("Cliente", "Name"), ("E-mail", "Branches"), ("Telefone", "Devices"),
+            ("Contrato", "Contract"), ("SLA", "Sla"), ("Vínculo", "Status"));
         Page(CompaniesPage,
             CreateInvitationButton,
             EditCompanyButton,
             AddCompanyButton,
-            CompanySearchInput,
-            CompanyStatusFilter,
+            Labeled("Buscar", CompanySearchInput),
+            Labeled("Vínculo", CompanyStatusFilter),
             CompaniesList);
 
         // Tickets
         EditTicketButton.Click += EditTicket_Click;
         StatusTicketButton.Click += StatusTicket_Click;
         DeleteTicketButton.Click += DeleteTicket_Click;
+        EditTicketButton.Content = "Editar";
+        StatusTicketButton.Content = "Alterar status";
+        DeleteTicketButton.Content = "Excluir";
         TicketSearchInput.TextChanged += FilterChanged;
         TicketStatusFilter.SelectionChanged += FilterChanged;
+        Choices(TicketStatusFilter, Statuses(TicketStatuses.Keys.Select(StatusLabel)));
         TicketsList.MouseDoubleClick += TicketsList_MouseDoubleClick;
-        TicketsList.ContextMenu = NewContextMenu(ViewTicketDetails_Click, EditTicket_Click, StatusTicket_Click);
+        TicketsList.ContextMenu = NewContextMenu(("Ver detalhes", ViewTicketDetails_Click), ("Editar", EditTicket_Click), ("Alterar status", StatusTicket_Click));
+        ShowRows(TicketsList, _tickets, FilterTicket, ("Número", "Number"), ("Cliente · assunto", "Subject"), ("Prioridade", "Priority"),
+            ("Responsável", "Technician"), ("Status", "Status"), ("Prazo do SLA", "Sla"));
         Page(TicketsPage,
             EditTicketButton,
             StatusTicketButton,
             DeleteTicketButton,
-            NewButton(AddTicket_Click),
-            TicketSearchInput,
-            TicketStatusFilter,
+            NewButton("Novo chamado", AddTicket_Click),
+            Labeled("Buscar", TicketSearchInput),
+            Labeled("Status", TicketStatusFilter),
             TicketsList);
 
         // Work orders
         WorkOrderSearchInput.TextChanged += FilterChanged;
         WorkOrderStatusFilter.SelectionChanged += FilterChanged;
+        Choices(WorkOrderStatusFilter, Statuses(WorkOrderStatuses.Keys.Select(StatusLabel)));
         WorkOrdersList.MouseDoubleClick += WorkOrdersList_MouseDoubleClick;
-        WorkOrdersList.ContextMenu = NewContextMenu(ViewWorkOrderDetails_Click, EditWorkOrder_Click, StatusWorkOrder_Click);
+        WorkOrdersList.ContextMenu = NewContextMenu(("Ver detalhes", ViewWorkOrderDetails_Click), ("Editar", EditWorkOrder_Click), ("Alterar status", StatusWorkOrder_Click));
+        ShowRows(WorkOrdersList, _workOrders, FilterWorkOrder, ("Número", "Number"), ("Cliente · serviço", "Service"), ("Agendamento", "Schedule"),
+            ("Responsável", "Technician"), ("Tipo", "Type"), ("Status", "Status"));
         Page(WorkOrdersPage,
-            NewButton(EditWorkOrder_Click),
-            NewButton(StatusWorkOrder_Click),
-            NewButton(DeleteWorkOrder_Click),
-            NewButton(CreateWorkOrder_Click),
-            WorkOrderSearchInput,
-            WorkOrderStatusFilter,
+            NewButton("Editar", EditWorkOrder_Click),
+            NewButton("Alterar status", StatusWorkOrder_Click),
+            NewButton("Excluir", DeleteWorkOrder_Click),
+            NewButton("Nova ordem", CreateWorkOrder_Click),
+            Labeled("Buscar", WorkOrderSearchInput),
+            Labeled("Status", WorkOrderStatusFilter),
             WorkOrdersList);
 
         // Agenda and reminders
         AgendaSearchInput.TextChanged += FilterChanged;
         AgendaStatusFilter.SelectionChanged += FilterChanged;
+        Choices(AgendaStatusFilter, Statuses(AppointmentStatuses.Keys.Select(StatusLabel)));
         AppointmentsList.MouseDoubleClick += AppointmentsList_MouseDoubleClick;
-        AppointmentsList.ContextMenu = NewContextMenu(ViewAppointmentDetails_Click, EditAppointment_Click);
+        AppointmentsList.ContextMenu = NewContextMenu(("Ver detalhes", ViewAppointmentDetails_Click), ("Editar", EditAppointment_Click));
+        ShowRows(AppointmentsList, _appointments, FilterAppointment, ("Quando", "When"), ("Cliente", "Client"), ("Compromisso", "Title"),
+            ("Tipo", "Type"), ("Status", "Status"));
         RemindersList.MouseDoubleClick += RemindersList_MouseDoubleClick;
-        RemindersList.ContextMenu = NewContextMenu(ViewReminderDetails_Click, EditReminder_Click);
+        RemindersList.ContextMenu = NewContextMenu(("Ver detalhes", ViewReminderDetails_Click), ("Editar", EditReminder_Click));
+        ShowRows(RemindersList, _reminders, FilterReminder, ("Quando", "When"), ("Lembrete", "Title"), ("Cliente", "Related"), ("Prioridade", "Priority"));
+        var done = new FrameworkElementFactory(typeof(CheckBox));
+        done.SetBinding(ToggleButton.IsCheckedProperty, new Binding("Done") { Mode = BindingMode.OneWay });
+        done.SetValue(IsEnabledProperty, false);
+        ((GridView)RemindersList.View).Columns.Add(new GridViewColumn { Header = "Concluído", CellTemplate = new DataTemplate { VisualTree = done } });
         Page(RemindersPage,
-            NewButton(ViewAppointmentDetails_Click),
-            NewButton(EditAppointment_Click),
-            NewButton(StatusAppointment_Click),
-            NewButton(DeleteAppointment_Click),
-            NewButton(CreateAppointment_Click),
-            AgendaSearchInput,
-            AgendaStatusFilter,
+            NewButton("Ver compromisso", ViewAppointmentDetails_Click),
+            NewButton("Editar compromisso", EditAppointment_Click),
+            NewButton("Status do compromisso", StatusAppointment_Click),
+            NewButton("Excluir compromisso", DeleteAppointment_Click),
+            NewButton("Novo compromisso", CreateAppointment_Click),
+            Labeled("Buscar", AgendaSearchInput),
+            Labeled("Status", AgendaStatusFilter),
             AppointmentsList,
-            NewButton(ViewReminderDetails_Click),
-            NewButton(EditReminder_Click),
-            NewButton(StatusReminder_Click),
-            NewButton(DeleteReminder_Click),
-            NewButton(CreateReminder_Click),
+            NewButton("Ver lembrete", ViewReminderDetails_Click),
+            NewButton("Editar lembrete", EditReminder_Click),
+            NewButton("Concluir ou reabrir lembrete", StatusReminder_Click),
+            NewButton("Excluir lembrete", DeleteReminder_Click),
+            NewButton("Novo lembrete", CreateReminder_Click),
             RemindersList);
 
         // Audit
         AuditIntegrityBanner.Child = AuditIntegrityText;
-        Page(AuditPage, NewButton(VerifyAudit_Click), AuditIntegrityBanner, AuditList);
+        ShowRows(AuditList, null, null, ("Quando", "When"), ("Autor", "Actor"), ("Ação", "Action"), ("Alvo", "Target"),
+            ("Resultado", "Result"), ("Hash", "ShortHash"));
+        Page(AuditPage, NewButton("Verificar integridade", VerifyAudit_Click), AuditIntegrityBanner, AuditList);
 
         // Plans and billing
         InvoicesList.MouseDoubleClick += InvoicesList_MouseDoubleClick;
-        InvoicesList.ContextMenu = NewContextMenu(ViewInvoiceDetails_Click);
+        InvoicesList.ContextMenu = NewContextMenu(("Ver detalhes", ViewInvoiceDetails_Click));
+        ShowRows(InvoicesList, _invoices, null, ("Número", "Number"), ("Referência", "Reference"), ("Valor", "Amount"),
+            ("Vencimento", "Due"), ("Status", "Status"));
         FinancialEntriesList.MouseDoubleClick += FinancialEntriesList_MouseDoubleClick;
+        ShowRows(FinancialEntriesList, _financialEntries, null, ("Tipo", "Type"), ("Descrição", "Description"), ("Empresa", "Company"),
+            ("Competência", "Competence"), ("Vencimento", "Due"), ("Valor", "Amount"), ("Status", "Status"));
         FinancialEntriesCard.Child = Stack(FinancialEntryCountText, FinancialEntriesList);
         PlanEditorCard.Child = Stack(
-            InitialTechniciansInput,
-            InitialSessionsInput,
-            InitialPriceInput,
-            TeamTechniciansInput,
-            TeamSessionsInput,
-            TeamPriceInput,
-            ProfessionalTechniciansInput,
-            ProfessionalSessionsInput,
-            ProfessionalPriceInput,
-            NewButton(SavePlans_Click),
+            Labeled("Inicial · técnicos", InitialTechniciansInput),
+            Labeled("Inicial · sessões simultâneas", InitialSessionsInput),
+            Labeled("Inicial · preço mensal (R$)", InitialPriceInput),
+            Labeled("Equipe · técnicos", TeamTechniciansInput),
+            Labeled("Equipe · sessões simultâneas", TeamSessionsInput),
+            Labeled("Equipe · preço mensal (R$)", TeamPriceInput),
+            Labeled("Profissional · técnicos", ProfessionalTechniciansInput),
+            Labeled("Profissional · sessões simultâneas", ProfessionalSessionsInput),
+            Labeled("Profissional · preço mensal (R$)", ProfessionalPriceInput),
+            NewButton("Salvar planos", SavePlans_Click),
             PlanSaveStatusText);
         Page(PlansPage,
-            InitialPlanPriceText,
+            Labeled("Plano Inicial", InitialPlanPriceText),
             InitialPlanLimitsText,
-            TeamPlanPriceText,
+            Labeled("Plano Equipe", TeamPlanPriceText),
             TeamPlanLimitsText,
-            ProfessionalPlanPriceText,
+            Labeled("Plano Profissional", ProfessionalPlanPriceText),
             ProfessionalPlanLimitsText,
             InvoiceCountText,
             InvoicesList,
@@ -500,27 +609,31 @@ public partial class MainWindow : System.Windows.Window
         SaveProfileButton.Click += SaveProfile_Click;
         ChangeCredentialsButton.Click += ChangeCredentials_Click;
         DownloadUpdateButton.Click += DownloadUpdate_Click;
+        SaveProfileButton.Content = "Salvar perfil";
+        ChangeCredentialsButton.Content = "Alterar senha e PIN";
+        DownloadUpdateButton.Content = "Baixar e instalar atualização";
+        DownloadUpdateButton.Visibility = Visibility.Collapsed;
         Page(SettingsPage,
-            NewButton(OpenWebProfile_Click),
-            ProfileNameInput,
-            ProfileEmailInput,
-            ProfilePhoneInput,
-            ProfileJobTitleInput,
+            NewButton("Abrir perfil na web", OpenWebProfile_Click),
+            Labeled("Nome", ProfileNameInput),
+            Labeled("E-mail", ProfileEmailInput),
+            Labeled("Telefone / WhatsApp", ProfilePhoneInput),
+            Labeled("Cargo", ProfileJobTitleInput),
             SaveProfileButton,
             ProfileStatusText,
-            CurrentPasswordInput,
-            NewPasswordInput,
-            ConfirmPasswordInput,
-            CurrentPinInput,
-            NewPinInput,
-            ConfirmPinInput,
+            Labeled("Senha atual", CurrentPasswordInput),
+            Labeled("Nova senha", NewPasswordInput),
+            Labeled("Confirmar nova senha", ConfirmPasswordInput),
+            Labeled("PIN atual", CurrentPinInput),
+            Labeled("Novo PIN", NewPinInput),
+            Labeled("Confirmar novo PIN", ConfirmPinInput),
             ChangeCredentialsButton,
             CredentialsStatusText,
-            ApiBaseUrlText,
-            NewButton(TestApi_Click),
+            Labeled("Endereço do servidor", ApiBaseUrlText),
+            NewButton("Testar servidor", TestApi_Click),
             ApiStatusText,
             CurrentVersionText,
-            NewButton(CheckUpdate_Click),
+            NewButton("Verificar atualização", CheckUpdate_Click),
             DownloadUpdateButton,
             UpdateStatusText);
 
@@ -537,49 +650,116 @@ public partial class MainWindow : System.Windows.Window
 
         // Host chat
         HostChatSoundButton.Click += ToggleChatSound_Click;
+        HostChatSoundButton.Content = "Som do chat";
         HostChatScroll.Content = HostChatMessages;
+        HostChatScroll.Height = 260;
         HostChatInput.KeyDown += HostChatInput_KeyDown;
         HostChatPanel.Child = Stack(
-            NewButton(MinimizeHostChat_Click),
+            NewButton("Minimizar chat", MinimizeHostChat_Click),
             HostChatSoundButton,
             HostChatScroll,
-            HostChatInput,
-            NewButton(SendHostChat_Click));
+            Labeled("Mensagem", HostChatInput),
+            NewButton("Enviar", SendHostChat_Click));
+        Overlay(HostChatPanel, 360);
 
         // Permission request
         ConsentDenyButton.Click += DenyRequest_Click;
         ConsentAllowButton.Click += AllowNormal_Click;
+        ConsentDenyButton.Content = "Negar";
+        ConsentAllowButton.Content = "Permitir";
         ConsentCard.Child = Stack(
-            ConsentDenyButton,
-            ConsentAllowButton,
             TechnicianRequestTitleText,
             RequestedPermissionsText,
-            NewButton(AllowAdmin_Click));
+            ConsentAllowButton,
+            NewButton("Permitir com direitos de administrador", AllowAdmin_Click),
+            ConsentDenyButton);
+        Overlay(ConsentCard, 480);
+        ConsentCard.HorizontalAlignment = HorizontalAlignment.Center;
+        ConsentCard.VerticalAlignment = VerticalAlignment.Center;
         Fill(PermissionOverlay, ConsentCard);
+        PermissionOverlay.Background = new SolidColorBrush(Color.FromArgb(160, 10, 16, 32));
 
         // Chat notification
         ChatNotification.MouseLeftButtonUp += OpenChatNotification_Click;
-        ChatNotification.Child = Stack(ChatNotificationTitle, ChatNotificationText, NewButton(CloseChatNotification_Click));
+        ChatNotification.Child = Stack(ChatNotificationTitle, ChatNotificationText, NewButton("Fechar", CloseChatNotification_Click));
+        Overlay(ChatNotification, 320);
 
+        TechLoginView.Visibility = RegistrationView.Visibility = TechShell.Visibility = Visibility.Collapsed;
+        HostChatPanel.Visibility = PermissionOverlay.Visibility = ChatNotification.Visibility = Visibility.Collapsed;
         Fill(RootLayout, titleBar);
-        foreach (var view in new UIElement[]
+        foreach (var view in new FrameworkElement[]
                  {
                      QuickSupportView, TechLoginView, RegistrationView, TechShell,
                      HostChatPanel, PermissionOverlay, ChatNotification
                  })
         {
             Grid.SetRow(view, 1);
+            view.Margin = new Thickness(16);
             RootLayout.Children.Add(view);
         }
 
         Content = RootLayout;
     }
 
-    private static Button NewButton(RoutedEventHandler click)
+    private static Button NewButton(string caption, RoutedEventHandler click, string? tag = null)
     {
-        var button = new Button();
+        var button = new Button { Content = caption, Tag = tag };
         button.Click += click;
         return button;
+    }
+
+    private static void TitleButton(Button button, string glyph, string caption)
+    {
+        button.Content = glyph;
+        button.ToolTip = caption;
+        AutomationProperties.SetName(button, caption);
+        button.Width = 46;
+        button.Height = 36;
+        button.SetResourceReference(StyleProperty, "TitleBarCloseButton");
+    }
+
+    /// <summary>A short caption above a control; it hides with the control.</summary>
+    private static StackPanel Labeled(string label, FrameworkElement control)
+    {
+        var text = new TextBlock { Text = label, FontSize = 12, Margin = new Thickness(0, 8, 0, 2) };
+        text.SetBinding(VisibilityProperty, new Binding(nameof(Visibility)) { Source = control });
+        return Stack(text, control);
+    }
+
+    /// <summary>Fills a choice box; the item's Tag is the value the code reads, and the first item is selected.</summary>
+    private static void Choices(ComboBox box, params (string Label, string? Tag)[] items)
+    {
+        foreach (var (label, tag) in items)
+            box.Items.Add(new ComboBoxItem { Content = label, Tag = tag });
+        box.SelectedIndex = 0;
+    }
+
+    /// <summary>Status filter choices: "Todos" (no Tag), then each status as the rows show it.</summary>
+    private static (string, string?)[] Statuses(IEnumerable<string> statuses) =>
+        [("Todos", null), .. statuses.Distinct().Select(status => (status, (string?)status))];
+
+    /// <summary>Shows a list's rows as columns of (header, property) and filters them with the list's filter.</summary>
+    private static void ShowRows(ListView list, IEnumerable? rows, Predicate<object>? filter, params (string Header, string Path)[] columns)
+    {
+        var view = new GridView();
+        foreach (var (header, path) in columns)
+            view.Columns.Add(new GridViewColumn { Header = header, DisplayMemberBinding = new Binding(path) });
+        list.View = view;
+        if (rows is null) return;
+        list.ItemsSource = rows;
+        if (filter is not null) CollectionViewSource.GetDefaultView(rows).Filter = filter;
+    }
+
+    /// <summary>A white card over the current view, at the bottom right unless placed otherwise.</summary>
+    private static void Overlay(Border card, double width)
+    {
+        card.Width = width;
+        card.HorizontalAlignment = HorizontalAlignment.Right;
+        card.VerticalAlignment = VerticalAlignment.Bottom;
+        card.Background = Brushes.White;
+        card.BorderBrush = Brushes.LightGray;
+        card.BorderThickness = new Thickness(1);
+        card.Padding = new Thickness(16);
     }
 
     private static StackPanel Stack(params UIElement[] children)
@@ -600,12 +780,12 @@ public partial class MainWindow : System.Windows.Window
         page.Content = Stack(children);
     }
 
-    private static ContextMenu NewContextMenu(params RoutedEventHandler[] clicks)
+    private static ContextMenu NewContextMenu(params (string Header, RoutedEventHandler Click)[] items)
     {
         var menu = new ContextMenu();
-        foreach (var click in clicks)
+        foreach (var (header, click) in items)
         {
-            var item = new MenuItem();
+            var item = new MenuItem { Header = header };
             item.Click += click;
             menu.Items.Add(item);
         }

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace LanleVex.Desktop;
+
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
+}
