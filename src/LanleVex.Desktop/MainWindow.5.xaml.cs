@@ -634,6 +634,7 @@ namespace LanleVex.Desktop
             }
 
             CollectionViewSource.GetDefaultView(_sessions).Refresh();
+            CollectionViewSource.GetDefaultView(_team).Refresh();
             CollectionViewSource.GetDefaultView(_companies).Refresh();
             CollectionViewSource.GetDefaultView(_tickets).Refresh();
             CollectionViewSource.GetDefaultView(_workOrders).Refresh();
