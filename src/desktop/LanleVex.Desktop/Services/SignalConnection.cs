@@ -176,7 +176,7 @@ public sealed class SignalConnection : IAsyncDisposable
                 if (received is not null) MessageReceived?.Invoke(this, received);
             }
         }
-        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or IOException) { }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
         if (Volatile.Read(ref _disposed) != 0) return;
         await StopSendingAsync();
         Fail(new WebSocketException(WebSocketError.ConnectionClosedPrematurely, "O canal seguro foi fechado."));
