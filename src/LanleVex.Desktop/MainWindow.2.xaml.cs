@@ -450,6 +450,7 @@ public partial class MainWindow : Window
         QuickStatusText.Text = "  Solicitação recusada — nenhum acesso foi concedido";
         _pendingHostSessionId = null;
         _pendingHostPermissions = [];
+        SetHostOnlineState(_hostSessionPermissions.Count == 0 ? HostConnectionState.Online : HostConnectionState.Active);
         await WriteAuditAsync("Usuário local", "Recusou sessão remota", DeviceIdText.Text, "Negado");
     }
 
@@ -674,6 +675,7 @@ public partial class MainWindow : Window
         {
             if (_hostSignal != null)
             {
+                _hostSignal.Disconnected -= HostSignal_Disconnected;
                 await _hostSignal.DisposeAsync();
                 _hostSignal = null;
             }

@@ -30,6 +30,23 @@ public sealed class SignalConnectionTests
         await Task.Delay(200);
         Assert.Equal(1, disconnected);
         await Assert.ThrowsAsync<WebSocketException>(() => connection.SendAsync(new { type = "late" }));
+        await connection.DisposeAsync();
+        Assert.Equal(1, disconnected);
+    }
+
+    [Fact]
+    public async Task ClosingOurOwnEndRaisesDisconnectedOnce()
+    {
+        await using var peer = await WebSocketPeer.StartAsync(async socket => await ReadTextAsync(socket));
+        var connection = new SignalConnection();
+        var disconnected = 0;
+        connection.Disconnected += (_, _) => Interlocked.Increment(ref disconnected);
+        await connection.ConnectAsync(peer.Address, CancellationToken.None);
+        connection.StartReceiving();
+
+        await connection.DisposeAsync();
+        await connection.DisposeAsync();
+        Assert.Equal(1, disconnected);
     }
 
     [Fact]

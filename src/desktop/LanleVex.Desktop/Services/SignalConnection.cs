@@ -65,7 +65,6 @@ public sealed class SignalConnection : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
-        Interlocked.Exchange(ref _disconnected, 1);
         await StopSendingAsync();
         try
         {
@@ -78,6 +77,7 @@ public sealed class SignalConnection : IAsyncDisposable
         if (_receiver is not null) await _receiver.ConfigureAwait(false);
         Fail(new WebSocketException(WebSocketError.InvalidState, "O canal seguro foi encerrado."));
         _socket.Dispose();
+        RaiseDisconnected();
     }
 
     private async Task StopSendingAsync()

@@ -154,6 +154,12 @@ public partial class MainWindow
                         HostChatOpenButton.Visibility=Visibility.Collapsed;
                         HostChatPanel.Visibility=Visibility.Collapsed;
                     }
+                    if (_pendingHostSessionId==message.SessionId)
+                    {
+                        _pendingHostSessionId=null;
+                        _pendingHostPermissions=Array.Empty<string>();
+                        PermissionOverlay.Visibility=Visibility.Collapsed;
+                    }
                     RemoveSession(message.SessionId);
                     HostDisconnectButton.Visibility=_hostSessionPermissions.Count==0 ? Visibility.Collapsed : Visibility.Visible;
                     QuickStatusText.Text="  Sessão encerrada — aguardando nova solicitação";
