@@ -51,6 +51,7 @@ public partial class MainWindow : Window
                 Padding = new Thickness(15),
                 Margin = new Thickness(0, 0, 0, 4)
             });
+            RecentConnectionCountText.Text = "0 exibidos · 0 salvos";
             return;
         }
         var visible = _recentConnections.Where(item => IsRecentConnectionVisible(item)).Take(12).ToArray();
@@ -326,7 +327,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var tickets = _apiTickets.Count(item => item.ClientId == client.Id && item.Status is not ("closed" or "cancelled"));
+        var tickets = _apiTickets.Count(item => item.ClientId == client.Id && item.Status is not ("resolved" or "cancelled"));
         var orders = _apiWorkOrders.Count(item => item.ClientId == client.Id && item.Status is not ("completed" or "cancelled"));
         ShowDetails(
             "Cliente · " + client.Name,

@@ -650,7 +650,7 @@ public partial class MainWindow : System.Windows.Window
 
         // Host chat
         HostChatSoundButton.Click += ToggleChatSound_Click;
-        HostChatSoundButton.Content = "Som do chat";
+        HostChatSoundButton.Content = ChatSoundCaption;
         HostChatScroll.Content = HostChatMessages;
         HostChatScroll.Height = 260;
         HostChatInput.KeyDown += HostChatInput_KeyDown;

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) when (ex is IOException or JsonException or FormatException or NotSupportedException or ArgumentException or InvalidOperationException or WebSocketException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or FormatException or NotSupportedException or ArgumentException or InvalidOperationException or WebSocketException)
             {
                 if (!_closing) await Dispatcher.InvokeAsync(() => SetViewerStatus(sessionId, "A imagem foi interrompida. Reconecte para sincronizar a tela.", false));
             }

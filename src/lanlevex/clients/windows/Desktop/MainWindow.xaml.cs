@@ -206,7 +206,6 @@ public partial class MainWindow : Window
         }
     }
 
-    // quick: salva direto na pasta Imagens, sem perguntar onde.
     private async Task CaptureViewerSnapshotAsync(ViewerSession viewer, bool quick)
     {
         var sessionId = viewer.SessionId;
@@ -226,11 +225,7 @@ public partial class MainWindow : Window
             DefaultExt = ".png"
         };
 
-        if (quick)
-        {
-            dialog.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), dialog.FileName);
-        }
-        else if (dialog.ShowDialog(this) != true)
+        if (dialog.ShowDialog(this) != true)
         {
             return;
         }
