@@ -107,14 +107,27 @@ api.MapGet("/v1/bootstrap", (HttpContext context) =>
 object Bootstrap(Account a)
 {
     List<Entity> Rows(string kind) => store.Tables[kind].Where(e => store.Sees(a, kind, e)).ToList();
+    var (invoices, financialEntries) = Billing(a);
     return new
     {
         company = store.Find("companies", a.CompanyId), client = store.Find("clients", a.ClientId), user = store.View(a),
         access = new { role = a.Role }, companies = Rows("companies"), clients = Rows("clients"),
         team = store.Accounts.Where(user => store.Sees(a, user)).Select(store.View).ToList(),
         tickets = Rows("tickets"), workOrders = Rows("work-orders"), reminders = Rows("reminders"), appointments = Rows("appointments"),
-        invoices = Array.Empty<object>(), financialEntries = Array.Empty<object>()
+        invoices, financialEntries
     };
+}
+
+// Invoices and financial entries come from the platform's billing and bookkeeping, which the app only reads: here,
+// the JSON file named by Billing:File, read on each sync. super_admin sees every row, company staff their company's.
+(List<JsonElement>, List<JsonElement>) Billing(Account a)
+{
+    if (app.Configuration["Billing:File"] is not { Length: > 0 } path || a.ClientId != "") return ([], []);
+    using var file = JsonDocument.Parse(File.ReadAllText(path));
+    List<JsonElement> Rows(string list) => file.RootElement.TryGetProperty(list, out var rows) ? rows.EnumerateArray()
+        .Where(row => a.Role == "super_admin" || row.TryGetProperty("companyId", out var id) && id.ToString() == a.CompanyId)
+        .Select(row => row.Clone()).ToList() : [];
+    return (Rows("invoices"), Rows("financialEntries"));
 }
 
 Authed("/v1/account/credentials", (a, f, context) =>

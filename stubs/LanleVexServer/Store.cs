@@ -120,11 +120,16 @@ sealed class Store
         foreach (var token in Tokens.Where(pair => pair.Value.AccountId == account.Id).Select(pair => pair.Key).ToList()) Tokens.Remove(token);
     }
 
-    public object View(Account a) => new
+    // Presence is stale after two minutes: the account is then offline, whatever it posted last.
+    public object View(Account a)
     {
-        a.Id, a.CompanyId, a.Name, a.Username, a.Email, a.Phone, a.JobTitle, a.Role, lastSeenAt = a.LastSeenAt?.ToString("O") ?? "",
-        a.GoogleLinked, a.PresenceStatus, online = a.LastSeenAt > Now.AddMinutes(-2) && a.PresenceStatus != "offline", a.Activity
-    };
+        var online = a.LastSeenAt > Now.AddMinutes(-2) && a.PresenceStatus != "offline";
+        return new
+        {
+            a.Id, a.CompanyId, a.Name, a.Username, a.Email, a.Phone, a.JobTitle, a.Role, lastSeenAt = a.LastSeenAt?.ToString("O") ?? "",
+            a.GoogleLinked, presenceStatus = online ? a.PresenceStatus : "offline", online, a.Activity
+        };
+    }
 
     // super_admin sees everything; company staff their company; client accounts their client.
     public bool Sees(Account a, string kind, Entity e) => a.Role == "super_admin" || kind switch
