@@ -50,6 +50,21 @@ public sealed class SignalConnectionTests
     }
 
     [Fact]
+    public async Task AMessageInFlightFailsWhenTheSocketDropsMidSend()
+    {
+        await using var peer = await WebSocketPeer.StartAsync(async socket =>
+        {
+            await Task.Delay(500);
+            socket.Abort();
+        });
+        await using var connection = new SignalConnection();
+        await connection.ConnectAsync(peer.Address, CancellationToken.None);
+
+        var inFlight = connection.SendAsync(new { type = "file.chunk", data = new string('x', 32 * 1024 * 1024) });
+        await Assert.ThrowsAsync<WebSocketException>(() => inFlight.WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    [Fact]
     public async Task OnlyTheNewestFrameOfAKeyWaits()
     {
         var readNow = new TaskCompletionSource();

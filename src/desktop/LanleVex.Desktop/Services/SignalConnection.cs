@@ -138,12 +138,13 @@ public sealed class SignalConnection : IAsyncDisposable
 
     private async Task SendLoopAsync()
     {
+        Outgoing? inFlight = null;
         try
         {
             while (true)
             {
                 await _signal.WaitAsync(_stopSending.Token);
-                if (TakeNext() is not { } outgoing) continue;
+                if ((inFlight = TakeNext()) is not { } outgoing) continue;
                 await _socket.SendAsync(outgoing.Data, WebSocketMessageType.Text, true, CancellationToken.None);
                 outgoing.Sent.TrySetResult();
             }
@@ -152,6 +153,7 @@ public sealed class SignalConnection : IAsyncDisposable
         catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or IOException)
         {
             Fail(ex as WebSocketException ?? new WebSocketException(WebSocketError.ConnectionClosedPrematurely, ex.Message, ex));
+            inFlight?.Sent.TrySetException(_failure!);
             _socket.Abort();
             RaiseDisconnected();
         }
