@@ -685,17 +685,25 @@ public partial class MainWindow : Window
         }
 
         viewer.ChatInput.Clear();
-        AddViewerChatMessage(sessionId, "Você", text, mine: true);
-        await connection.SendAsync(new
+        try
         {
-            type = "chat.message",
-            sessionId,
-            payload = new
+            await connection.SendAsync(new
             {
-                text,
-                sentAt = DateTimeOffset.UtcNow
-            }
-        });
+                type = "chat.message",
+                sessionId,
+                payload = new
+                {
+                    text,
+                    sentAt = DateTimeOffset.UtcNow
+                }
+            });
+        }
+        catch (WebSocketException)
+        {
+            viewer.ChatInput.Text = text;
+            return;
+        }
+        AddViewerChatMessage(sessionId, "Você", text, mine: true);
     }
 
     private void AddViewerChatMessage(
