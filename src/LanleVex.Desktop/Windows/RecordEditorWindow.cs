@@ -150,7 +150,9 @@ public sealed class RecordEditorWindow:Window
         stack.Children.Add(new TextBlock{Text=label+(required?" *":""),FontWeight=FontWeights.SemiBold,Foreground=Brush("#334155")});
         var field=new DateTimeField(required,includeTime){Margin=new Thickness(0,6,0,0)};
         field.Date.SelectedDate=parsed?.Date;
-        field.Time.SelectedValue=parsed?.ToString("HH:mm")??"09:00";
+        var time=parsed?.ToString("HH:mm",CultureInfo.InvariantCulture)??"09:00";
+        if(!field.Time.Items.Contains(time))field.Time.ItemsSource=field.Time.Items.Cast<string>().Append(time).Order().ToArray();
+        field.Time.SelectedValue=time;
         field.Time.Visibility=includeTime?Visibility.Visible:Visibility.Collapsed;
         stack.Children.Add(field);
         _fields.Children.Add(stack);
