@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, exception.Message, "Operação não concluída", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             MessageBox.Show(this, "O servidor não respondeu. Nenhuma alteração local foi simulada.", "Servidor indisponível", MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             LoginStatusText.Foreground = (Brush)FindResource("Danger");
             LoginStatusText.Text = ex.Message;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             LoginStatusText.Foreground = (Brush)FindResource("Danger");
             LoginStatusText.Text = "Não foi possível solicitar a redefinição agora.";
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             LoginStatusText.Text = ex.Message;
             return;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             LoginStatusText.Foreground = (Brush)FindResource("Danger");
             LoginStatusText.Text = "Não foi possível iniciar o login Google.";
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             LoginStatusText.Foreground = (Brush)FindResource("Danger");
             LoginStatusText.Text = ex.Message;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             LoginStatusText.Foreground = (Brush)FindResource("Danger");
             LoginStatusText.Text = "Não foi possível alcançar o servidor.";
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
             RegisterStatusText.Foreground = (Brush)FindResource("Danger");
             RegisterStatusText.Text = ex.Message;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             RegisterStatusText.Foreground = (Brush)FindResource("Danger");
             RegisterStatusText.Text = "Não foi possível alcançar o servidor.";
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
             CredentialsStatusText.Text = ex.Message;
             CredentialsStatusText.Foreground = (Brush)FindResource("Danger");
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             CredentialsStatusText.Text = "Não foi possível alcançar o servidor.";
             CredentialsStatusText.Foreground = (Brush)FindResource("Danger");
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
             ProfileStatusText.Text = "Perfil atualizado em tempo real.";
         }
         catch (ApiRequestException ex) { ProfileStatusText.Foreground = (Brush)FindResource("Danger"); ProfileStatusText.Text = ex.Message; }
-        catch (HttpRequestException) { ProfileStatusText.Foreground = (Brush)FindResource("Danger"); ProfileStatusText.Text = "Não foi possível alcançar o servidor."; }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { ProfileStatusText.Foreground = (Brush)FindResource("Danger"); ProfileStatusText.Text = "Não foi possível alcançar o servidor."; }
         finally { SaveProfileButton.IsEnabled = true; }
     }
 
@@ -396,24 +396,24 @@ public partial class MainWindow : Window
 
     private async void CopyDeviceId_Click(object sender, RoutedEventArgs e)
     {
-        Clipboard.SetText(DeviceIdText.Text);
+        if (!TrySetClipboardText(DeviceIdText.Text)) return;
         QuickStatusText.Text = "  Número desta estação copiado";
         await WriteAuditAsync("Usuário local", "Copiou identificação", DeviceIdText.Text, "Sucesso");
     }
 
     private async void CopyCode_Click(object sender, RoutedEventArgs e)
     {
-        Clipboard.SetText(OneTimeCodeText.Text);
+        if (!TrySetClipboardText(OneTimeCodeText.Text)) return;
         QuickStatusText.Text = "  Código temporário copiado";
         await WriteAuditAsync("Usuário local", "Copiou código temporário", DeviceIdText.Text, "Sucesso");
     }
 
     private async void CopyAllConnectionData_Click(object sender, RoutedEventArgs e)
     {
-        Clipboard.SetText(
+        if (!TrySetClipboardText(
             $"LanleVex — receber suporte{Environment.NewLine}" +
             $"Código: {DeviceIdText.Text}{Environment.NewLine}" +
-            $"Chave de uso único: {OneTimeCodeText.Text}");
+            $"Chave de uso único: {OneTimeCodeText.Text}")) return;
         QuickStatusText.Text = "  Código e chave copiados juntos — envie somente ao seu técnico";
         QuickStatusText.Foreground = (Brush)FindResource("Success");
         await WriteAuditAsync("Usuário local", "Copiou dados completos da conexão", DeviceIdText.Text, "Sucesso");

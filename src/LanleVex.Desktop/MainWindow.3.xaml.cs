@@ -215,7 +215,7 @@ public partial class MainWindow : Window
     {
         if (sender is MenuItem { Tag: RecentConnectionRow recent })
         {
-            System.Windows.Clipboard.SetText(recent.Device);
+            TrySetClipboardText(recent.Device);
         }
     }
 
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
     {
         if (SessionsList.SelectedItem is SessionRow selected)
         {
-            System.Windows.Clipboard.SetText(selected.Device);
+            TrySetClipboardText(selected.Device);
         }
     }
 

@@ -827,7 +827,7 @@ namespace LanleVex.Desktop
                 CloudStatusText.Text = "●  Presença da equipe atualizada";
                 CloudStatusText.Foreground = (Brush)FindResource("Success");
             }
-            catch (Exception exception) when (exception is ApiRequestException or HttpRequestException)
+            catch (Exception exception) when (exception is ApiRequestException or HttpRequestException or TaskCanceledException)
             {
                 CloudStatusText.Text = "●  Não foi possível atualizar a equipe";
                 CloudStatusText.Foreground = (Brush)FindResource("Danger");
@@ -857,7 +857,7 @@ namespace LanleVex.Desktop
                     dialog.TechnicianName,
                     dialog.Email,
                     dialog.CompanyId);
-                Clipboard.SetText(response.ActivationUrl);
+                TrySetClipboardText(response.ActivationUrl);
                 await WriteAuditAsync(_login.User.Name, "Convidou técnico", dialog.Email,
                     response.EmailDelivered ? "E-mail enviado" : "Link copiado");
                 MessageBox.Show(this, response.EmailDelivered
@@ -869,6 +869,11 @@ namespace LanleVex.Desktop
             catch (ApiRequestException exception)
             {
                 MessageBox.Show(this, exception.Message, "Convite não criado",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
+            {
+                MessageBox.Show(this, "O servidor não respondeu. Tente novamente.", "Convite não criado",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }

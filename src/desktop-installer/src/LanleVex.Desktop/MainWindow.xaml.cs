@@ -52,7 +52,7 @@ public partial class MainWindow : Window
                 expiresInDays: 7,
                 maxUses: clientAdmin ? 5 : 1);
             var link = $"https://app.example/vincular?convite={response.Invitation.Code}";
-            Clipboard.SetText(link);
+            TrySetClipboardText(link);
 
             await WriteAuditAsync(
                 _login?.User.Name ?? "Usuário",
@@ -67,6 +67,10 @@ public partial class MainWindow : Window
         catch (ApiRequestException ex)
         {
             MessageBox.Show(this, ex.Message, "Convite não criado", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            MessageBox.Show(this, "O servidor não respondeu. Tente novamente.", "Convite não criado", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
