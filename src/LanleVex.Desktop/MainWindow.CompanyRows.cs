@@ -1,18 +1,14 @@
-#define RL_HAS_VORTICE // libs/vortice referenciadas no csproj — remova se o build falhar
-
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
 
-#if RL_HAS_VORTICE
 using System.IO.Compression;
 using System.Net.WebSockets;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-#endif
 
 namespace LanleVex.Desktop;
 
