@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             message.Payload is { } payload)
         {
             var encoding = PayloadString(payload, "encoding");
-            if (encoding == "regions-v1")
+            if (encoding == DesktopTileEncoder.Protocol)
             {
                 QueueRegionFrame(message.SessionId, payload, connection);
                 return;

@@ -76,7 +76,7 @@ public partial class MainWindow
                     _hostCaptureProfiles[message.SessionId]=profile;
                     StartHostCapture(
                         message.SessionId,
-                        message.Payload is {} encodingPayload && PayloadString(encodingPayload,"encoding")=="regions-v1",
+                        message.Payload is {} encodingPayload && PayloadString(encodingPayload,"encoding")==DesktopTileEncoder.Protocol,
                         message.Payload is {} monitorPayload ? PayloadString(monitorPayload,"monitorId") : "",
                         message.Payload is {} displayPayload ? PayloadString(displayPayload,"displayRequest") : "");
                     break;
@@ -203,7 +203,7 @@ public partial class MainWindow
                     {
                         type="screen.start",
                         sessionId=message.SessionId,
-                        payload=new { quality="fullhd", encoding="regions-v1" }
+                        payload=new { quality="fullhd", encoding=DesktopTileEncoder.Protocol }
                     });
                     break;
                 case "screen.frame":

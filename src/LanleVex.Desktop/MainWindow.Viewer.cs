@@ -1037,7 +1037,7 @@ public partial class MainWindow : Window
             payload = new
             {
                 quality = viewer.SelectedQuality,
-                encoding = "regions-v1",
+                encoding = DesktopTileEncoder.Protocol,
                 monitorId = viewer.SelectedMonitorId,
                 displayRequest
             }

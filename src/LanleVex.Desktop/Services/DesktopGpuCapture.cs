@@ -48,7 +48,7 @@ public sealed partial class DesktopGpuCapture : IDisposable
     public DesktopPixels? Capture(int maxWidth = 1920, int maxHeight = 1080)
     {
         var acquire = _duplication!.AcquireNextFrame(0, out var info, out var resource);
-        if (acquire.Code == unchecked((int)0x887A0027)) return _last;
+        if (acquire == Vortice.DXGI.ResultCode.WaitTimeout) return _last;
         acquire.CheckError();
         try
         {

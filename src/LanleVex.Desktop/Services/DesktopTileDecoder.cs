@@ -21,7 +21,7 @@ public static class DesktopTileDecoder
     /// <summary>Aceita um quadro completo ou um conjunto de recortes.</summary>
     public static DecodedDesktopUpdate Decode(DesktopUpdate update)
     {
-        if (update.Encoding != "regions-v1" || update.Width is < 1 or > 1920 ||
+        if (update.Encoding != DesktopTileEncoder.Protocol || update.Width is < 1 or > 1920 ||
             update.Height is < 1 or > 1080 || string.IsNullOrEmpty(update.StreamId) ||
             update.StreamId.Length > 64 || update.Sequence < 1 || update.Patches is null ||
             update.Patches.Count > 100)
