@@ -18,7 +18,7 @@ using MessageBox = System.Windows.MessageBox;
 using LanleVex.Desktop.Models;
 using LanleVex.Desktop.Services;
 namespace LanleVex.Desktop;
-public partial class MainWindow : global::System.Windows.Window {
+public partial class MainWindow : Window {
     private void RefreshDashboard() {
         OpenTicketsCountText.Text = _apiTickets.Count(item => item.Status is "open" or "in_progress" or "waiting")
             .ToString(CultureInfo.InvariantCulture);

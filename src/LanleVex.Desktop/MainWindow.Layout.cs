@@ -736,7 +736,7 @@ public partial class MainWindow : System.Windows.Window
 
     /// <summary>Status filter choices: "Todos" (no Tag), then each status as the rows show it.</summary>
     private static (string, string?)[] Statuses(IEnumerable<string> statuses) =>
-        [("Todos", null), .. statuses.Distinct().Select(status => (status, (string?)status))];
+        [("Todos", null), .. statuses.Distinct().Select(status => (status, status))];
 
     /// <summary>Shows a list's rows as columns of (header, property) and filters them with the list's filter.</summary>
     private static void ShowRows(ListView list, IEnumerable? rows, Predicate<object>? filter, params (string Header, string Path)[] columns)

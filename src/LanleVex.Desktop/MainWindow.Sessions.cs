@@ -57,7 +57,7 @@ public partial class MainWindow : Window
 
     private void HostSignal_Disconnected(object? sender, EventArgs e)
     {
-        _ = Dispatcher.BeginInvoke(new Action(() =>
+        _ = Dispatcher.BeginInvoke(() =>
         {
             if (_closing) return;
             if (sender == _hostSignal)
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                 QuickStatusText.Foreground = (Brush)FindResource("Warning");
                 SetHostOnlineState(HostConnectionState.Offline);
             }
-        }));
+        });
     }
 
     private async void HostDisconnect_Click(object sender, RoutedEventArgs e)

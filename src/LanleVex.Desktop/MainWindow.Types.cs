@@ -219,7 +219,7 @@ public partial class MainWindow : System.Windows.Window
             ["no_show"] = "Não compareceu"
         };
 
-    private sealed partial record SessionRow(
+    private sealed record SessionRow(
         string Id,
         string Status,
         string Client,

@@ -163,15 +163,13 @@ public partial class MainWindow : Window
 
     private async void ViewerQuality_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (sender is not ComboBox { Tag: string sessionId } ||
-            ((ComboBox)sender).SelectedItem is not ComboBoxItem item)
+        if (sender is not ComboBox { Tag: string sessionId, SelectedItem: ComboBoxItem item })
         {
             return;
         }
 
         var mode = item.Tag?.ToString() ?? "balanced";
-        ViewerSession? viewer = null;
-        if (_viewerSessions.TryGetValue(sessionId, out viewer))
+        if (_viewerSessions.TryGetValue(sessionId, out var viewer))
         {
             viewer.SelectedQuality = mode;
             viewer.PerformanceStatus.Text = mode switch
@@ -453,8 +451,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var slot = viewer.Tab;
-        slot.Content = new Border
+        viewer.Tab.Content = new Border
         {
             Height = 180,
             Background = (System.Windows.Media.Brush)FindResource("Slate100"),
@@ -718,8 +715,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var message = CreateChatBubble(author, text, mine);
-        viewer.ChatMessages.Children.Add(message);
+        viewer.ChatMessages.Children.Add(CreateChatBubble(author, text, mine));
         if (mine)
         {
             viewer.ChatPanel.Visibility = Visibility.Visible;

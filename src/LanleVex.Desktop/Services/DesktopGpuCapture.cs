@@ -10,7 +10,7 @@ using static Vortice.Direct3D11.D3D11;
 
 namespace LanleVex.Desktop.Services;
 
-public sealed partial class DesktopGpuCapture : IDisposable
+public sealed class DesktopGpuCapture : IDisposable
 {
     private ID3D11Device? _device;
     private ID3D11DeviceContext? _context;
