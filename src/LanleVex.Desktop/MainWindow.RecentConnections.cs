@@ -177,15 +177,15 @@ public partial class MainWindow : Window
 
     private async void SessionQuickConnect_Click(object sender, RoutedEventArgs e)
     {
-        var rawCode = new string(SessionQuickCodeInput.Text.Where(char.IsDigit).ToArray());
-        var rawKey = new string(SessionQuickKeyInput.Text.Where(char.IsDigit).ToArray());
-        if (rawCode.Length != 9 || rawKey.Length != 6)
+        var digits = new string(SessionQuickCodeInput.Text.Where(char.IsDigit).ToArray());
+        var accessCode = new string(SessionQuickKeyInput.Text.Where(char.IsDigit).ToArray());
+        if (digits.Length != 9 || accessCode.Length != 6)
         {
             CloudStatusText.Text = "●  Informe o código de 9 números e a chave de 6 números";
             CloudStatusText.Foreground = (Brush)FindResource("Warning");
             return;
         }
-        await BeginTechnicianConnectionAsync(rawCode, rawKey, false);
+        await BeginTechnicianConnectionAsync(digits, accessCode, false);
         SessionQuickKeyInput.Clear();
     }
 

@@ -29,8 +29,8 @@ public partial class MainWindow : Window
         if (AppointmentsList.SelectedItem is not AppointmentRow selected) return;
         var appointment = _apiAppointments.FirstOrDefault(item => item.Id == selected.Id);
         if (appointment is null) return;
-        var ticket = _apiTickets.FirstOrDefault(item => item.Id == appointment.RelatedTicketId)?.Number;
-        ShowDetails("Compromisso · " + appointment.Title, "Agenda, responsável e vínculo com o atendimento", ("Cliente", ClientName(appointment.ClientId)), ("Descrição", appointment.Description), ("Início", FormatDate(appointment.StartsAt)), ("Término", FormatDate(appointment.EndsAt)), ("Tipo", TypeLabel(appointment.Type)), ("Status", StatusLabel(appointment.Status)), ("Responsável", UserName(appointment.AssigneeUserId)), ("Chamado relacionado", string.IsNullOrWhiteSpace(ticket) ? "Nenhum" : ticket), ("Aviso antecipado", appointment.ReminderMinutes > 0 ? $"{appointment.ReminderMinutes} minutos" : "Sem aviso"));
+        var ticketNumber = _apiTickets.FirstOrDefault(item => item.Id == appointment.RelatedTicketId)?.Number;
+        ShowDetails("Compromisso · " + appointment.Title, "Agenda, responsável e vínculo com o atendimento", ("Cliente", ClientName(appointment.ClientId)), ("Descrição", appointment.Description), ("Início", FormatDate(appointment.StartsAt)), ("Término", FormatDate(appointment.EndsAt)), ("Tipo", TypeLabel(appointment.Type)), ("Status", StatusLabel(appointment.Status)), ("Responsável", UserName(appointment.AssigneeUserId)), ("Chamado relacionado", string.IsNullOrWhiteSpace(ticketNumber) ? "Nenhum" : ticketNumber), ("Aviso antecipado", appointment.ReminderMinutes > 0 ? $"{appointment.ReminderMinutes} minutos" : "Sem aviso"));
     }
 
     private void RemindersList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         if (InvoicesList.SelectedItem is not InvoiceRow selected) return;
         var invoice = _apiInvoices.FirstOrDefault(item => item.Id == selected.Id);
         if (invoice is null) return;
-        var company = _apiCompanies.FirstOrDefault(item => item.Id == invoice.CompanyId)?.Name ?? _login?.Company?.Name ?? "Empresa";
-        ShowDetails("Fatura · " + invoice.Number, "Cobrança sincronizada da assinatura", ("Empresa", company), ("Referência", invoice.Reference), ("Valor", invoice.Amount.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"))), ("Vencimento", FormatDate(invoice.DueAt)), ("Status", StatusLabel(invoice.Status)));
+        var companyName = _apiCompanies.FirstOrDefault(item => item.Id == invoice.CompanyId)?.Name ?? _login?.Company?.Name ?? "Empresa";
+        ShowDetails("Fatura · " + invoice.Number, "Cobrança sincronizada da assinatura", ("Empresa", companyName), ("Referência", invoice.Reference), ("Valor", invoice.Amount.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"))), ("Vencimento", FormatDate(invoice.DueAt)), ("Status", StatusLabel(invoice.Status)));
     }
 
     private void ViewInvoiceDetails_Click(object sender, RoutedEventArgs e)
@@ -85,9 +85,9 @@ public partial class MainWindow : Window
         if (FinancialEntriesList.SelectedItem is not FinancialRow selected) return;
         var entry = _apiFinancialEntries.FirstOrDefault(item => item.Id == selected.Id);
         if (entry is null) return;
-        var company = _apiCompanies.FirstOrDefault(item => item.Id == entry.CompanyId)?.Name ?? "Operação geral";
-        var technician = _apiTeam.FirstOrDefault(item => item.Id == entry.TechnicianId)?.Name ?? "Sem técnico específico";
-        ShowDetails((entry.Type == "income" ? "Receita" : "Despesa") + " · " + entry.Description, "Detalhes do lançamento financeiro sincronizado", ("Categoria", entry.Category), ("Valor", entry.Amount.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"))), ("Competência", FormatDate(entry.CompetenceAt)), ("Vencimento", FormatDate(entry.DueAt)), ("Pagamento", string.IsNullOrWhiteSpace(entry.PaidAt) ? "Não realizado" : FormatDate(entry.PaidAt)), ("Status", StatusLabel(entry.Status)), ("Forma de pagamento", entry.PaymentMethod), ("Empresa", company), ("Técnico", technician), ("Recorrência", entry.Recurrence == "monthly" ? "Mensal" : "Sem recorrência"), ("Observações", entry.Notes));
+        var companyName = _apiCompanies.FirstOrDefault(item => item.Id == entry.CompanyId)?.Name ?? "Operação geral";
+        var technicianName = _apiTeam.FirstOrDefault(item => item.Id == entry.TechnicianId)?.Name ?? "Sem técnico específico";
+        ShowDetails((entry.Type == "income" ? "Receita" : "Despesa") + " · " + entry.Description, "Detalhes do lançamento financeiro sincronizado", ("Categoria", entry.Category), ("Valor", entry.Amount.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"))), ("Competência", FormatDate(entry.CompetenceAt)), ("Vencimento", FormatDate(entry.DueAt)), ("Pagamento", string.IsNullOrWhiteSpace(entry.PaidAt) ? "Não realizado" : FormatDate(entry.PaidAt)), ("Status", StatusLabel(entry.Status)), ("Forma de pagamento", entry.PaymentMethod), ("Empresa", companyName), ("Técnico", technicianName), ("Recorrência", entry.Recurrence == "monthly" ? "Mensal" : "Sem recorrência"), ("Observações", entry.Notes));
     }
 
     private string UserName(string? id)

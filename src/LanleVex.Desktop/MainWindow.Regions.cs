@@ -80,10 +80,10 @@ public partial class MainWindow : Window
                         var update = encoder.Encode(frame, capture.CaptureMs, window.DeliveryMs, byteBudget: window.ByteBudget);
                         if (update is null) return Task.CompletedTask;
                         update = update with { Display = displayContext.State, CaptureMethod = capture.Method };
-                        byte[]? header = JsonSerializer.SerializeToUtf8Bytes(update, RegionJson);
-                        window.Sent(update.Sequence, header.Length);
+                        var updateJson = JsonSerializer.SerializeToUtf8Bytes(update, RegionJson);
+                        window.Sent(update.Sequence, updateJson.Length);
                         return token.IsCancellationRequested ? Task.CompletedTask
-                            : connection.SendAsync(new { type = "screen.frame", sessionId, payload = JsonSerializer.Deserialize<JsonElement>(header) }, token);
+                            : connection.SendAsync(new { type = "screen.frame", sessionId, payload = JsonSerializer.Deserialize<JsonElement>(updateJson) }, token);
                     }, window, token), token); }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception ex) when (ex is WebSocketException or IOException or Win32Exception or InvalidOperationException or TimeoutException)

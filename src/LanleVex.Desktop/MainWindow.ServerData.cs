@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             _ => "CONSOLE DO TÉCNICO"
         };
         var canManageCompanies = _login.User.Role is "super_admin" or "company_admin";
-        var supervisor = _login.User.Role == "super_admin";
+        var superAdmin = _login.User.Role == "super_admin";
         var companyAdmin = _login.User.Role is "super_admin" or "company_admin";
         var clientAccount = _login.User.Role is "client_admin" or "client_user";
         var clientManager = _login.User.Role == "client_admin";
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         PlanEditorCard.Visibility = _login.User.Role == "super_admin" ? Visibility.Visible : Visibility.Collapsed;
         FinancialDashboardCards.Visibility = _login.User.Role is "super_admin" or "company_admin" ? Visibility.Visible : Visibility.Collapsed;
         FinancialEntriesCard.Visibility = _login.User.Role is "super_admin" or "company_admin" ? Visibility.Visible : Visibility.Collapsed;
-        AdminCompaniesNavButton.Visibility = supervisor ? Visibility.Visible : Visibility.Collapsed;
+        AdminCompaniesNavButton.Visibility = superAdmin ? Visibility.Visible : Visibility.Collapsed;
         AdminSectionLabel.Visibility = companyAdmin ? Visibility.Visible : Visibility.Collapsed;
         OperationSectionLabel.Visibility = clientAccount ? Visibility.Collapsed : Visibility.Visible;
         TeamNavButton.Visibility = companyAdmin ? Visibility.Visible : Visibility.Collapsed;
@@ -123,9 +123,9 @@ public partial class MainWindow : Window
         FinancialEntryCountText.Text = $"{_financialEntries.Count} lançamentos";
 
         _companies.Clear();
-        foreach (var company in _apiClients.OrderBy(item => item.Name))
+        foreach (var client in _apiClients.OrderBy(item => item.Name))
         {
-            _companies.Add(new CompanyRow(company.Id, company.Name, company.Email, company.Phone, string.IsNullOrWhiteSpace(company.ContractNumber) ? "Sem contrato" : company.ContractNumber, $"{company.SlaHours}h", ClientStatusLabel(company.Status)));
+            _companies.Add(new CompanyRow(client.Id, client.Name, client.Email, client.Phone, string.IsNullOrWhiteSpace(client.ContractNumber) ? "Sem contrato" : client.ContractNumber, $"{client.SlaHours}h", ClientStatusLabel(client.Status)));
         }
 
         _tickets.Clear();

@@ -214,7 +214,7 @@ public partial class MainWindow : Window
 
     private async void Register_Click(object sender, RoutedEventArgs e)
     {
-        var client = RegisterAccountTypeInput.SelectedItem is ComboBoxItem { Tag: "client" };
+        var clientAccount = RegisterAccountTypeInput.SelectedItem is ComboBoxItem { Tag: "client" };
         var plan = (RegisterPlanInput.SelectedItem as ComboBoxItem)?.Tag as string;
         var name = RegisterNameInput.Text.Trim();
         var company = RegisterCompanyInput.Text.Trim();
@@ -226,9 +226,9 @@ public partial class MainWindow : Window
         var confirmation = RegisterPasswordConfirmationInput.Password;
         var error =
             name.Length == 0 || email.Length == 0 || username.Length == 0 || password.Length == 0 ? "Preencha nome, e-mail, usuário e senha."
-            : client && invitation.Length == 0 ? "Informe o código do convite recebido."
-            : !client && (company.Length == 0 || plan == null) ? "Informe o nome da empresa e escolha o plano."
-            : !client && (pin.Length != 6 || !pin.All(char.IsDigit)) ? "O PIN deve ter exatamente 6 números."
+            : clientAccount && invitation.Length == 0 ? "Informe o código do convite recebido."
+            : !clientAccount && (company.Length == 0 || plan == null) ? "Informe o nome da empresa e escolha o plano."
+            : !clientAccount && (pin.Length != 6 || !pin.All(char.IsDigit)) ? "O PIN deve ter exatamente 6 números."
             : !string.Equals(password, confirmation, StringComparison.Ordinal) ? "A confirmação da senha não coincide."
             : RegisterConsentInput.IsChecked != true ? "Confirme o consentimento para criar a conta."
             : null;
@@ -244,7 +244,7 @@ public partial class MainWindow : Window
         RegisterStatusText.Text = "Criando sua conta...";
         try
         {
-            var login = client
+            var login = clientAccount
                 ? await _apiClient.RegisterClientAsync(invitation, name, email, username, password, confirmation, true)
                 : await _apiClient.RegisterAsync("company", plan!, name, company, email, RegisterPhoneInput.Text.Trim(), username, password, confirmation, pin, true);
             RegisterPinInput.Clear(); RegisterPasswordInput.Clear(); RegisterPasswordConfirmationInput.Clear();
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         if (_hostConnectLock.CurrentCount == 0)
             return;
 
-        OneTimeCodeText.Text = _deviceIdentity.CreateOneTimeCode();
+        OneTimeCodeText.Text = _deviceIdentityService.CreateOneTimeCode();
         QuickStatusText.Text = "  Renovando chave e registro seguro...";
         await StartHostSignalAsync();
         await WriteAuditAsync("Usuário local", "Renovou código temporário", DeviceIdText.Text, "Sucesso");
@@ -585,7 +585,7 @@ public partial class MainWindow : Window
         progress.Closed += (_, _) => requestCancellation.Dispose();
         progress.ViewRequested += (_, _) =>
         {
-            var pair = _sessionConnections.FirstOrDefault(pair => ReferenceEquals(pair.Value, openedConnection));
+            var pair = _sessionConnections.FirstOrDefault(entry => ReferenceEquals(entry.Value, openedConnection));
             if (pair.Key is not null)
             {
                 NavigateTo("Sessions");

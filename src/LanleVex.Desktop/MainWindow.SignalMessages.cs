@@ -283,14 +283,14 @@ public partial class MainWindow
                     _sessionConnections.Remove(message.SessionId);
                     break;
                 case "server.error":
-                    var dashboardError=message.Code switch
+                    var errorText=message.Code switch
                     {
                         "device_offline" => "O computador informado não está online.",
                         "invalid_access_code" => "A chave temporária não confere.",
                         _ => "O servidor recusou a solicitação de sessão."
                     };
-                    CloudStatusText.Text="●  "+dashboardError;
-                    UpdateConnectionPopup(connection,ConnectionStage.Failed,dashboardError);
+                    CloudStatusText.Text="●  "+errorText;
+                    UpdateConnectionPopup(connection,ConnectionStage.Failed,errorText);
                     CloudStatusText.Foreground=(Brush)FindResource("Danger");
                     break;
             }

@@ -38,8 +38,8 @@ public sealed class DesktopGpuCapture : IDisposable
                             : bounds != new Vortice.RawRect(monitor.Left, monitor.Top, monitor.Left + monitor.Width, monitor.Top + monitor.Height)) continue;
                         D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
                             [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0], out _device, out _context).CheckError();
-                        using var duplicated = output.QueryInterface<IDXGIOutput1>();
-                        _duplication = duplicated.DuplicateOutput(_device);
+                        using var output1 = output.QueryInterface<IDXGIOutput1>();
+                        _duplication = output1.DuplicateOutput(_device);
                         return;
                     }
         throw new NotSupportedException("Tela não encontrada na saída de vídeo da GPU.");

@@ -86,14 +86,14 @@ public sealed class DesktopTileEncoder
             }
         }
 
-        var regions = changed.ToList();
+        var tiles = changed.ToList();
         if (Environment.TickCount64 - _lastChange >= 180 || clear || losslessOnly)
             for (var i = 0; i < _refine.Length; i++)
-                if (_refine[i] && !regions.Contains(i)) regions.Add(i);
+                if (_refine[i] && !tiles.Contains(i)) tiles.Add(i);
 
         var patches = new List<DesktopPatch>();
         var total = 0;
-        foreach (var index in regions)
+        foreach (var index in tiles)
         {
             var x = index % cols * Tile;
             var y = index / cols * Tile;

@@ -79,16 +79,16 @@ public sealed class RecordEditorWindow:Window
                 AddText("dueDay","Dia do vencimento (1 a 28)",(company?.DueDay??10).ToString(CultureInfo.InvariantCulture));
                 break;
             case "client":
-                var item=record as ApiClient;
-                AddText("name","Nome do cliente",item?.Name,true);
-                AddText("legalName","Razão social",item?.LegalName);
-                AddText("taxId","CNPJ / CPF",item?.TaxId);
-                AddText("email","E-mail",item?.Email);
-                AddText("phone","Telefone",item?.Phone);
-                AddText("contractNumber","Número do contrato",item?.ContractNumber);
-                AddText("slaHours","SLA em horas",(item?.SlaHours??8).ToString(CultureInfo.InvariantCulture));
-                AddCombo("status","Situação do vínculo",new[]{new Choice("prospect","Em negociação"),new Choice("active","Ativo"),new Choice("paused","Pausado"),new Choice("ended","Encerrado")},item?.Status??"active");
-                AddText("notes","Observações internas",item?.Notes,false,76);
+                var client=record as ApiClient;
+                AddText("name","Nome do cliente",client?.Name,true);
+                AddText("legalName","Razão social",client?.LegalName);
+                AddText("taxId","CNPJ / CPF",client?.TaxId);
+                AddText("email","E-mail",client?.Email);
+                AddText("phone","Telefone",client?.Phone);
+                AddText("contractNumber","Número do contrato",client?.ContractNumber);
+                AddText("slaHours","SLA em horas",(client?.SlaHours??8).ToString(CultureInfo.InvariantCulture));
+                AddCombo("status","Situação do vínculo",new[]{new Choice("prospect","Em negociação"),new Choice("active","Ativo"),new Choice("paused","Pausado"),new Choice("ended","Encerrado")},client?.Status??"active");
+                AddText("notes","Observações internas",client?.Notes,false,76);
                 break;
             case "ticket":
                 var ticket=record as ApiTicket;

@@ -22,12 +22,12 @@ public sealed class StatusWindow : Window
         var save=new Button{Content="Aplicar status",Margin=new Thickness(9,0,0,0)};save.Click+=(_,_)=>DialogResult=true;
         actions.Children.Add(cancel);actions.Children.Add(save);panel.Children.Add(actions);
         var close=new Button{Content="\uE8BB",Style=Application.Current.FindResource("TitleBarCloseButton") as Style,Width=44,Height=44};close.Click+=(_,_)=>DialogResult=false;
-        var title_bar=new Border{Height=58,Background=new SolidColorBrush(Color.FromRgb(10,16,32)),CornerRadius=new CornerRadius(16,16,0,0),Padding=new Thickness(18,0,8,0)};
-        title_bar.MouseLeftButtonDown+=(_,args)=>{if(args.LeftButton==MouseButtonState.Pressed)DragMove();};
+        var titleBar=new Border{Height=58,Background=new SolidColorBrush(Color.FromRgb(10,16,32)),CornerRadius=new CornerRadius(16,16,0,0),Padding=new Thickness(18,0,8,0)};
+        titleBar.MouseLeftButtonDown+=(_,args)=>{if(args.LeftButton==MouseButtonState.Pressed)DragMove();};
         var header=new DockPanel();DockPanel.SetDock(close,Dock.Right);header.Children.Add(close);
         header.Children.Add(new TextBlock{Text=title,Foreground=Brushes.White,FontSize=16,FontWeight=FontWeights.SemiBold,VerticalAlignment=VerticalAlignment.Center});
-        title_bar.Child=header;
+        titleBar.Child=header;
         var grid=new Grid();grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-        grid.Children.Add(title_bar);Grid.SetRow(panel,1);grid.Children.Add(panel);Content=new Border{Background=Brushes.White,BorderBrush=new SolidColorBrush(Color.FromRgb(221,229,240)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(16),Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=30,ShadowDepth=9,Opacity=.22,Color=Colors.Black},Child=grid};
+        grid.Children.Add(titleBar);Grid.SetRow(panel,1);grid.Children.Add(panel);Content=new Border{Background=Brushes.White,BorderBrush=new SolidColorBrush(Color.FromRgb(221,229,240)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(16),Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=30,ShadowDepth=9,Opacity=.22,Color=Colors.Black},Child=grid};
     }
 }

@@ -37,12 +37,12 @@ public sealed class TeamInvitationWindow : Window
             panel.Children.Add(_company);
         }
         panel.Children.Add(_error);
-        var cancel = Button("Cancelar", true); cancel.Click += (_, _) => DialogResult = false;
-        var submit = Button("Enviar convite", false); submit.Margin = new Thickness(9, 0, 0, 0);
+        var cancel = MakeButton("Cancelar", true); cancel.Click += (_, _) => DialogResult = false;
+        var submit = MakeButton("Enviar convite", false); submit.Margin = new Thickness(9, 0, 0, 0);
         submit.Click += (_, _) => { if (TechnicianName.Length < 2 || !Email.Contains('@') || string.IsNullOrWhiteSpace(CompanyId)) { _error.Text = "Informe nome, e-mail e empresa válidos."; return; } DialogResult = true; };
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         actions.Children.Add(cancel); actions.Children.Add(submit); panel.Children.Add(actions);
-        var close = Button("\uE8BB", true);
+        var close = MakeButton("\uE8BB", true);
         close.Style = Application.Current.FindResource("TitleBarCloseButton") as Style;
         close.Width = 44;
         close.Height = 44;
@@ -79,6 +79,6 @@ public sealed class TeamInvitationWindow : Window
         grid.Children.Add(content);
         Content = new Border { Background = Brushes.White, BorderBrush = Brush("#DDE5F0"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(16), Child = grid, Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 34, ShadowDepth = 10, Opacity = .22, Color = Colors.Black } };
     }
-    private static Button Button(string text, bool secondary) => new() { Content = text, Padding = new Thickness(17, 10, 17, 10), Background = Brush(secondary ? "#FFFFFF" : "#2563EB"), Foreground = Brush(secondary ? "#334155" : "#FFFFFF"), BorderBrush = Brush("#CBD5E1"), BorderThickness = secondary ? new Thickness(1) : new Thickness(0) };
+    private static Button MakeButton(string text, bool secondary) => new() { Content = text, Padding = new Thickness(17, 10, 17, 10), Background = Brush(secondary ? "#FFFFFF" : "#2563EB"), Foreground = Brush(secondary ? "#334155" : "#FFFFFF"), BorderBrush = Brush("#CBD5E1"), BorderThickness = secondary ? new Thickness(1) : new Thickness(0) };
     private static SolidColorBrush Brush(string color) => new((Color)ColorConverter.ConvertFromString(color));
 }
