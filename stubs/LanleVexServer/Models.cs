@@ -82,7 +82,7 @@ sealed class Form(Dictionary<string, JsonElement>? data)
         ? value.ValueKind == JsonValueKind.String ? value.GetString() : value.GetRawText() : null;
     public string Str(string key) => Raw(key)?.Trim() ?? "";
     public bool Bool(string key) => bool.TryParse(Raw(key), out var value) && value;
-    public string Text(string key, string current, string? required = null) => (string)Value(new(key, required ?? "", Required: required != null), current);
+    public string Text(string key, string current, string? requiredLabel = null) => (string)Value(new(key, requiredLabel ?? "", Required: requiredLabel != null), current);
     public string Email(string key, string current, bool required = false) => (string)Value(new(key, "E-mail", 'e', required), current);
     public int Int(string key, int current, string label, int min, int max) => (int)Value(new(key, label, 'n', Min: min, Max: max), current);
     public static string Check(string value, string label, params string[] choices) => choices.Contains(value) ? value : throw Invalid(label);

@@ -1,6 +1,6 @@
 // LanleVex server stand-in. The real LanleVex server (its HTTP API, the signal relay and the releases)
 // can't be had, so this small in-memory replacement serves exactly what the desktop app calls
-// (shared/protocol.md). It listens on loopback; every route lives under /api/. Nothing is kept on
+// (its LanleVexApiClient, RemoteSignalClient and UpdateService). It listens on loopback; every route lives under /api/. Nothing is kept on
 // disk and no mail is sent. The first account, a super_admin, comes from the Master:* settings.
 using System.Net;
 using System.Security.Cryptography;

@@ -169,7 +169,7 @@ sealed class Store
         if (kind == "clients")
         {
             if (existing is null) item["companyId"] = a.Role == "super_admin" ? f.Str("companyId") : a.CompanyId;
-            if (item.Text("companyId") is { Length: > 0 } company && Find("companies", company) is null) throw new ApiError(422, "Empresa não encontrada.");
+            if (item.Text("companyId") is { Length: > 0 } companyId && Find("companies", companyId) is null) throw new ApiError(422, "Empresa não encontrada.");
         }
         else if (kind != "companies")
         {
@@ -207,8 +207,8 @@ sealed class Store
         Tables[kind].Remove(item);
         bool Has(string kind, string id) => id == "" || Find(kind, id) != null;
         Tables["clients"].RemoveAll(e => !Has("companies", e.Text("companyId")));
-        foreach (var records in new[] { "tickets", "work-orders", "reminders", "appointments" })
-            Tables[records].RemoveAll(e => !Has("clients", e.Text("clientId")));
+        foreach (var tableName in new[] { "tickets", "work-orders", "reminders", "appointments" })
+            Tables[tableName].RemoveAll(e => !Has("clients", e.Text("clientId")));
         foreach (var gone in Accounts.Where(x => !Has("companies", x.CompanyId) || !Has("clients", x.ClientId)).ToList())
         {
             EndSessions(gone);

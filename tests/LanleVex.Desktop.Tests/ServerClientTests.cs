@@ -12,7 +12,7 @@ public sealed class ServerClientTests(StubServer server) : IClassFixture<StubSer
     private HttpClient NewHttp() => new() { BaseAddress = server.ApiAddress };
 
     /// <summary>Registers a company account (it has a PIN) and signs it in with password then PIN.</summary>
-    private async Task<(LanleVexApiClient Api, ApiLoginResponse Login)> SignInAsync(string name)
+    private async Task<(LanleVexApiClient Api, ApiLoginResponse Login)> RegisterAndSignInAsync(string name)
     {
         var api = new LanleVexApiClient(NewHttp());
         await api.RegisterAsync("company", "team", name, name + " Suporte", name + "@example.com", null, name, "senha-forte-1", "senha-forte-1", "246810", true);
@@ -30,7 +30,7 @@ public sealed class ServerClientTests(StubServer server) : IClassFixture<StubSer
     [Fact]
     public async Task SignedInTechnicianManagesATicket()
     {
-        var (api, login) = await SignInAsync("ana");
+        var (api, login) = await RegisterAndSignInAsync("ana");
         Assert.Equal("company_admin", login.User.Role);
         var client = (await api.SaveClientAsync(new Dictionary<string, object?> { ["name"] = "Padaria Sol", ["slaHours"] = "8", ["status"] = "active" })).Item!;
         var ticket = (await api.SaveTicketAsync(new Dictionary<string, object?>
@@ -52,7 +52,7 @@ public sealed class ServerClientTests(StubServer server) : IClassFixture<StubSer
     [Fact]
     public async Task HostAndTechnicianMeetThroughTheRelay()
     {
-        var (_, login) = await SignInAsync("bruno");
+        var (_, login) = await RegisterAndSignInAsync("bruno");
         var signal = new RemoteSignalClient(NewHttp());
         var identity = new DeviceIdentity("314159265", "314 159 265", Convert.ToBase64String(new byte[32]));
         var host = await RemoteSignalClient.ConnectAsync(await signal.RequestHostTicketAsync(identity, "112233"));

@@ -101,13 +101,13 @@ public sealed class SignalConnectionTests
     private static async Task<string?> ReadTextAsync(WebSocket socket)
     {
         var buffer = new byte[1024 * 1024];
-        using var text = new MemoryStream();
+        using var received = new MemoryStream();
         while (true)
         {
             var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
             if (result.MessageType == WebSocketMessageType.Close) return null;
-            text.Write(buffer, 0, result.Count);
-            if (result.EndOfMessage) return Encoding.UTF8.GetString(text.ToArray());
+            received.Write(buffer, 0, result.Count);
+            if (result.EndOfMessage) return Encoding.UTF8.GetString(received.ToArray());
         }
     }
 

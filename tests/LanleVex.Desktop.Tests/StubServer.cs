@@ -20,10 +20,10 @@ public sealed class StubServer : IAsyncLifetime
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         ApiAddress = new Uri($"http://127.0.0.1:{port}/api/");
-        var server = typeof(StubServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "StubServer").Value!;
+        var serverDll = typeof(StubServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "StubServer").Value!;
         _process = Process.Start(new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { server, "--urls", $"http://127.0.0.1:{port}", "--Releases:Folder", ReleasesFolder },
+            ArgumentList = { serverDll, "--urls", $"http://127.0.0.1:{port}", "--Releases:Folder", ReleasesFolder },
             RedirectStandardOutput = true,
             RedirectStandardError = true
         })!;
