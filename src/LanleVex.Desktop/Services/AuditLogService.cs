@@ -88,7 +88,7 @@ public sealed class AuditLogService
 
             var expectedContent = $"{entry.Timestamp:O}|{entry.Actor}|{entry.Action}|{entry.Target}" +
                                   $"|{entry.Result}|{entry.PreviousHash}";
-            var expectedHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(expectedContent)));
+            var expectedHashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(expectedContent));
             byte[] storedHashBytes;
             try
             {
@@ -99,7 +99,6 @@ public sealed class AuditLogService
                 return false;
             }
 
-            var expectedHashBytes = Convert.FromHexString(expectedHash);
             if (!CryptographicOperations.FixedTimeEquals(storedHashBytes, expectedHashBytes))
             {
                 return false;

@@ -50,7 +50,7 @@ public sealed class DesktopTileEncoder
     private bool[] _refine = [];
     private long _lastChange;
 
-    public DesktopUpdate Encode(DesktopPixels screen, double captureMs = 0, double deliveryMs = 0, bool losslessOnly = false, int byteBudget = 600_000)
+    public DesktopUpdate? Encode(DesktopPixels screen, double captureMs = 0, double deliveryMs = 0, bool losslessOnly = false, int byteBudget = 600_000)
     {
         var created = Stopwatch.GetTimestamp();
         if (screen.Width is < 1 or > 1920 || screen.Height is < 1 or > 1080 || screen.Data.Length != screen.Width * screen.Height * 4)
@@ -115,7 +115,7 @@ public sealed class DesktopTileEncoder
         }
 
         if (patches.Count == 0)
-            return null!;
+            return null;
         return Message(null, patches, "PNG · regiões sem perda");
 
         DesktopUpdate Message(string? full, IReadOnlyList<DesktopPatch> regions, string format) => new(
