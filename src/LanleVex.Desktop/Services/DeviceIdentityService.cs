@@ -49,7 +49,7 @@ public sealed class DeviceIdentityService
     public string GetOrCreateDisplayId() => GetOrCreate().DisplayId;
 
     /// <summary>A random 6-digit authentication code.</summary>
-    public string CreateOneTimeCode() => RandomNumberGenerator.GetInt32(100000, 999999).ToString();
+    public string CreateOneTimeCode() => RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
 
     private static string Format(string value)
         => $"{value[..3]} {value[3..6]} {value[6..9]}";
