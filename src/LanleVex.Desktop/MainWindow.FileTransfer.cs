@@ -164,17 +164,24 @@ namespace LanleVex.Desktop
             }
             TryDeleteTransferFile(transfer.TemporaryPath);
             TrackProgress(transfer.TransferId, message, 0, true, false);
-            await transfer.Connection.SendAsync(new
+            try
             {
-                type = "file.result",
-                sessionId = transfer.SessionId,
-                payload = new
+                await transfer.Connection.SendAsync(new
                 {
-                    transferId = transfer.TransferId,
-                    success = false,
-                    message
-                }
-            });
+                    type = "file.result",
+                    sessionId = transfer.SessionId,
+                    payload = new
+                    {
+                        transferId = transfer.TransferId,
+                        success = false,
+                        message
+                    }
+                });
+            }
+            catch (System.Net.WebSockets.WebSocketException)
+            {
+                // A sessão pode ter sido encerrada antes do aviso de falha.
+            }
             UpdateTransferCompletion(transfer.SessionId, message, false);
         }
 
