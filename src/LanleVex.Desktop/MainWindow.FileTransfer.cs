@@ -298,7 +298,7 @@ namespace LanleVex.Desktop
             var bytesPerSecond = elapsed.TotalSeconds > .2 ? completed / elapsed.TotalSeconds : 0;
             var speed = bytesPerSecond > 0 ? $" · {FormatFileSize((long)bytesPerSecond)}/s" : string.Empty;
             var remainingText = bytesPerSecond > 0 && total > completed
-                ? $" · falta {TimeSpan.FromSeconds((total - completed) / bytesPerSecond):mm\\:ss}"
+                ? $" · falta {TimeSpan.FromSeconds((total - completed) / bytesPerSecond):hh\\:mm\\:ss}"
                 : string.Empty;
             return $"{action} {name} — {FormatFileSize(completed)} / {FormatFileSize(total)}{speed}{remainingText}";
         }
