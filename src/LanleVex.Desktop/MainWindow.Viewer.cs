@@ -176,6 +176,7 @@ public partial class MainWindow : Window
             {
                 "performance" => "●  Modo rápido — priorizando resposta",
                 "quality" => "●  Modo nítido — priorizando imagem",
+                "fullhd" => "●  Modo Full HD — 1080p",
                 _ => "●  Modo equilibrado"
             };
         }
