@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             }
 
             viewer.PerformanceStatus.Text = captureDelayMs > 0
-                ? $"{bitmap.PixelWidth} × {bitmap.PixelHeight} · {PayloadString(payload, "format")} · {framesPerSecond} atualizações/s"
+                ? $"{bitmap.PixelWidth} × {bitmap.PixelHeight} · {PayloadString(payload, "format")} · {framesPerSecond} atualizações/s · atraso {captureDelayMs} ms"
                 : $"{bitmap.PixelWidth} × {bitmap.PixelHeight} · {PayloadString(payload, "format")} · {framesPerSecond} atualizações/s";
             viewer.PerformanceStatus.Foreground = new System.Windows.Media.SolidColorBrush(MediaColor.FromRgb(0x70, 0xe2, 0xc2));
             viewer.FrameCount = 0;
