@@ -140,9 +140,9 @@ public partial class MainWindow : Window
             ? "A sessão continua protegida."
             : "Você pode fechar esta aba ou iniciar outra conexão.";
         viewer.Overlay.Visibility = Visibility.Visible;
-        viewer.SendFileButton.IsEnabled = false;
-        viewer.RequestFileButton.IsEnabled = false;
-        viewer.ClipboardButton.IsEnabled = false;
+        viewer.SendFileButton.IsEnabled = active && viewer.Permissions.Contains("files");
+        viewer.RequestFileButton.IsEnabled = viewer.SendFileButton.IsEnabled;
+        viewer.ClipboardButton.IsEnabled = active && viewer.Permissions.Contains("clipboard");
     }
 
     private async Task ShowControlBusyAsync(string sessionId)
