@@ -162,8 +162,8 @@ public partial class MainWindow
                     }
                     RemoveSession(message.SessionId);
                     HostDisconnectButton.Visibility=_hostSessionPermissions.Count==0 ? Visibility.Collapsed : Visibility.Visible;
-                    QuickStatusText.Text="  Sessão encerrada — aguardando nova solicitação";
-                    SetHostOnlineState(HostConnectionState.Online);
+                    QuickStatusText.Text=_hostSessionPermissions.IsEmpty ? "  Sessão encerrada — aguardando nova solicitação" : "  Sessão ativa — tela compartilhada com aviso visível";
+                    SetHostOnlineState(_hostSessionPermissions.IsEmpty ? HostConnectionState.Online : HostConnectionState.Active);
                     break;
                 case "server.error":
                     QuickStatusText.Text="  Solicitação recusada pelo servidor seguro";
