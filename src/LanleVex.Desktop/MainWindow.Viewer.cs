@@ -967,9 +967,6 @@ public partial class MainWindow : Window
 
         viewer.Permissions = permissions.ToHashSet(StringComparer.Ordinal);
         SetViewerStatus(sessionId, status, active);
-        viewer.SendFileButton.IsEnabled = active && viewer.Permissions.Contains("files");
-        viewer.RequestFileButton.IsEnabled = viewer.SendFileButton.IsEnabled;
-        viewer.ClipboardButton.IsEnabled = active && viewer.Permissions.Contains("clipboard");
         viewer.ChatButton.IsEnabled = active && viewer.Permissions.Contains("chat");
         // Antes do aceite o cliente ainda não transmite: trocar a qualidade agora deixaria um pedido sem resposta.
         viewer.QualitySelector.IsEnabled = active;
